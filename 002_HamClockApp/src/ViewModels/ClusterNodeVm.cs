@@ -1,0 +1,18 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using HamClock.Core.Spots;
+
+namespace HamClock.App.ViewModels;
+
+/// <summary>
+/// An editable copy of a cluster node for the settings window.
+/// </summary>
+public sealed partial class ClusterNodeVm : ObservableObject
+{
+    /// <summary>
+    /// The node this copy was made from, or null for a node added in the window.
+    /// </summary>
+    public DxClusterNode? Original { get; init; }
+    [ObservableProperty] private string _address = "";
+    [ObservableProperty] private string _login = "";
+    [ObservableProperty] private bool _enabled;
+}
