@@ -1,5 +1,4 @@
 using HamClock.Core.Infrastructure;
-using HamClock.Core.Spaceweather;
 using System.Globalization;
 using System.IO;
 

@@ -126,7 +126,7 @@ public sealed class MapData
         byte[] d = _data;
         // Only countries and lakes are closed polygons that get winding and seam analysis; other
         // kinds decode as open lines.
-        bool polygons = kind is MapLayerKind.Countries or MapLayerKind.Lakes;
+        bool polygons = kind is MapLayerKind.Land or MapLayerKind.Lakes;
         MapFeature[] arr = new MapFeature[count];
         for (int i = 0; i < count; i++)
         {

@@ -162,8 +162,8 @@ public sealed class PskReporterService : IAsyncDisposable
             var sc = Str(root, "sc").ToUpperInvariant();
             var rc = Str(root, "rc").ToUpperInvariant();
             // Base calls are compared, so a spot sent by a portable form of my call still counts
-            // as Tx.
-            var dir = BaseCall(sc) == BaseCall(_call) ? PskDirection.Tx : PskDirection.Rx;
+            // as HeardMe.
+            var dir = BaseCall(sc) == BaseCall(_call) ? PskDirection.HeardMe : PskDirection.IHeard;
             var t = Long(root, "t");
             spot = new PskSpot(
                 dir,

@@ -134,7 +134,7 @@ public static class SpotMerger
 		}
 
 		// Take the older member's mode when the newer one's is unclassifiable.
-		if (SpotModes.Classify(spot.Mode) == SpotModeClass.Other && older.Mode.Length > 0)
+		if (SpotModes.Classify(spot.Mode) == SpotModeClass.Unknown && older.Mode.Length > 0)
 		{
 			spot = spot with { Mode = older.Mode };
 		}

@@ -48,12 +48,12 @@ public static class SpotModes
         // compare against the same form; a null or blank mode reaches Unknown and returns null.
         return Classify(m) switch
         {
-            SpotModeClass.Cw => (f > 0 && f < 10_000_000 ? RigMode.Cw : RigMode.CwReverse, false),
+            SpotModeClass.Cw => (f > 0 && f < 10_000_000 ? RigMode.CW : RigMode.CWR, false),
             SpotModeClass.Phone when m == "AM" => (RigMode.AM, false),
             SpotModeClass.Phone when m == "LSB" => (RigMode.LSB, false),
             SpotModeClass.Phone when m == "USB" => (RigMode.USB, false),
             SpotModeClass.Phone => (f < 10_000_000 && (f < 5_250_000 || f > 5_450_000) ? RigMode.LSB : RigMode.USB, false),
-            SpotModeClass.Fm => (m is "DV" or "DSTAR" or "D-STAR" ? RigMode.NFM : RigMode.FM, false),
+            SpotModeClass.Fm => (m is "DV" or "DSTAR" or "D-STAR" ? RigMode.DV : RigMode.FM, false),
             SpotModeClass.Data => (RigMode.USB, true),
             _ => null
         };
@@ -210,5 +210,3 @@ public static class SpotModes
     }
 }
 
-/// <summary>Mode classes the overlay colours.</summary>
-public enum SpotModeClass { Unknown, Cw, Phone, Fm, Data }

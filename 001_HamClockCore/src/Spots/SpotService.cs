@@ -240,17 +240,17 @@ public sealed class SpotService
 		var hz = KhzToHz(freqKhz);
 
 		return new Spot(
-			program: SpotPrograms.Pota,
-			callsign: call.ToUpperInvariant(),
+			Program: SpotPrograms.Pota,
+			Activator: call.ToUpperInvariant(),
 			hz,
-			mode: SpotModes.Normalize(Str(e, "mode"), hz),
-			reference: reference,
-			nameOfRef: name,
-			timeUtc: Time(e, "spotTime"),
-			spotter: Str(e, "spotter"),
-			comment: comment,
+			Mode: SpotModes.Normalize(Str(e, "mode"), hz),
+			Reference: reference,
+			ReferenceName: name,
+			TimeUtc: Time(e, "spotTime"),
+			Spotter: Str(e, "spotter"),
+			Comments: comment,
 			lat, lon,
-			grid: grid)
+			Grid: grid)
 		{ IsQrt = HasQrt(comment), Source = SpotPrograms.Pota, SourceKinds = SpotSourceKind.Pota };
 	}
 
@@ -283,17 +283,17 @@ public sealed class SpotService
 		var points = Num(e, "points");
 
 		return new Spot(
-			program: SpotPrograms.Sota,
-			callsign: call.ToUpperInvariant(),
+			Program: SpotPrograms.Sota,
+			Activator: call.ToUpperInvariant(),
 			hz,
-			mode: SpotModes.Normalize(Str(e, "mode"), hz),
-			reference: summitCode,
-			nameOfRef: Str(e, "summitName"),
-			timeUtc: Time(e, "timeStamp"),
-			spotter: Str(e, "callsign"),
-			comment: comment,
+			Mode: SpotModes.Normalize(Str(e, "mode"), hz),
+			Reference: summitCode,
+			ReferenceName: Str(e, "summitName"),
+			TimeUtc: Time(e, "timeStamp"),
+			Spotter: Str(e, "callsign"),
+			Comments: comment,
 			lat, lon,
-			grid: GridFrom(lat, lon))
+			Grid: GridFrom(lat, lon))
 		{
 			IsQrt = type.Equals("QRT", StringComparison.OrdinalIgnoreCase) || HasQrt(comment),
 			AltitudeM = (altM is > 0 and < 9000) ? (int)Math.Round(altM.Value) : null,
@@ -321,17 +321,17 @@ public sealed class SpotService
 		var hz = KhzToHz(Num(e, "frequency_khz"));
 
 		return new Spot(
-			program: SpotPrograms.Wwff,
-			callsign: call.ToUpperInvariant(),
+			Program: SpotPrograms.Wwff,
+			Activator: call.ToUpperInvariant(),
 			hz,
-			mode: SpotModes.Normalize(Str(e, "mode"), hz),
-			reference: Str(e, "reference"),
-			nameOfRef: Str(e, "reference_name"),
-			timeUtc: time,
-			spotter: Str(e, "spotter"),
-			comment: comment,
+			Mode: SpotModes.Normalize(Str(e, "mode"), hz),
+			Reference: Str(e, "reference"),
+			ReferenceName: Str(e, "reference_name"),
+			TimeUtc: time,
+			Spotter: Str(e, "spotter"),
+			Comments: comment,
 			lat, lon,
-			grid: GridFrom(lat, lon))
+			Grid: GridFrom(lat, lon))
 		{ IsQrt = HasQrt(comment), Source = SpotPrograms.Wwff, SourceKinds = SpotSourceKind.Wwff };
 	}
 
@@ -369,16 +369,16 @@ public sealed class SpotService
 		if (spotter.Length == 0) spotter = Str(e, "spotted_by_app");
 
 		return new Spot(
-			program: SpotPrograms.Llota,
-			callsign: call.ToUpperInvariant(),
+			Program: SpotPrograms.Llota,
+			Activator: call.ToUpperInvariant(),
 			hz,
-			mode: SpotModes.Normalize(Str(e, "mode"), hz),
-			reference: Str(e, "reference").ToUpperInvariant(),
-			nameOfRef: Str(e, "reference_name"),
-			timeUtc: time,
-			spotter: spotter,
-			comment: comment,
-			lat: null, lon: null, grid: null)
+			Mode: SpotModes.Normalize(Str(e, "mode"), hz),
+			Reference: Str(e, "reference").ToUpperInvariant(),
+			ReferenceName: Str(e, "reference_name"),
+			TimeUtc: time,
+			Spotter: spotter,
+			Comments: comment,
+			Latitude: null, Longitude: null, Grid: null)
 		{ IsQrt = HasQrt(comment), Source = SpotPrograms.Llota, SourceKinds = SpotSourceKind.Llota };
 	}
 

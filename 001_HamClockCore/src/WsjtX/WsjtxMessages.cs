@@ -3,6 +3,12 @@ using System;
 namespace HamClock.Core.WsjtX
 {
     /// <summary>
+    /// Common header of every WSJT-X UDP message: its type, the schema it was written in and the
+    /// sender's id.
+    /// </summary>
+    public abstract record WsjtxMessage(WsjtxMessageType Type, uint Schema, string Id);
+
+    /// <summary>
     /// Every field is set through the constructor, so none has a default the way the Status and
     /// Decode fields do.
     /// </summary>
