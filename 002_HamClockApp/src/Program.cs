@@ -86,7 +86,7 @@ internal static class Program
             Lang.LogMissingKeys = Log.DebugMode;
             // Bez IP i portu wyszukiwanie zdalnego serwera i tak nie miałoby skąd zacząć.
             string? fromShare = null;
-            var serverEp = DalvoBexTcpLink.EndpointOf(s, requireGranted: true);
+            var serverEp = DalvoBexTcpLink.EndpointOf(s, ignoreConnect: true);
             if (serverEp.HasValue)
             {
                 var (host, port) = serverEp.Value;

@@ -115,6 +115,10 @@ public static partial class Lang
         return culture;
     }
 
+    /// <summary>Nazwy do listy wyboru: najpierw „automatycznie”, potem nazwy własne podanych kodów.</summary>
+    public static IReadOnlyList<string> DisplayNames(IEnumerable<string> codes)=>
+        [getText("SettingsWindow","LanguageAuto","Automatic"),..codes.Select(NativeName)];
+
     /// <summary>Wczytuje język (pusty lub „AUTO” ⇒ wybór automatyczny); błąd pliku ⇒ teksty wbudowane.</summary>
     public static void Load(string? culture,string? dalvoBexLanguage=null)
     {

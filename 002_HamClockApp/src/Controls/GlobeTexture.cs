@@ -76,7 +76,7 @@ internal sealed class GlobeTexture
    // The finer detail level is used only at 2048 pixels and up.
    var (land,landEdges)=Paths(map.GetBest(MapLayerKind.Land,t>=2048?1:0),true,X,Y);
    var (lake,lakeEdges)=Paths(map.GetBest(MapLayerKind.Lakes,t>=2048?1:0),true,X,Y);
-   var (_,borders)=Paths(map.GetBest(MapLayerKind.Countries,t>=2048?1:0),false,X,Y);
+   var (_,borders)=Paths(map.GetBest(MapLayerKind.Borders,t>=2048?1:0),false,X,Y);
    ct.ThrowIfCancellationRequested();
 
    // Land is filled before lakes so lakes cut through it, and borders and coasts are stroked last

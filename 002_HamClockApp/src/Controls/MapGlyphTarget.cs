@@ -39,4 +39,5 @@ public enum MapPointKind
     Psk,
     Qso,
     Dxpedition,
+    Local,
 }

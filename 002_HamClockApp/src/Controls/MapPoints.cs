@@ -42,20 +42,3 @@ public sealed record MapPoint(double Lat, double Lon, Color Color, MapPointKind 
     public long Order { get; init; }
 }
 
-/// <summary>What a map dot represents.</summary>
-public enum MapPointKind
-{
-    /// <summary>
-    /// Members take implicit values 0 to 4 in declaration order, so inserting or reordering members
-    /// changes the number behind each existing kind. Terminator is value 0, which makes it the
-    /// default for an unassigned or zero-initialised MapPointKind.
-    /// </summary>
-    Terminator,
-    Satellite,
-    RcMarker,
-    Muf,
-    /// <summary>
-    /// Add new kinds after this member so the earlier members keep their current numbers.
-    /// </summary>
-    MufNight,
-}

@@ -19,9 +19,9 @@ public static class SatIcons
     /// </summary>
     public static double HalfSize(SatIconKind k) => k switch
     {
-        SatIconKind.Hubble => 12,
-        SatIconKind.Goes => 10.5,
-        SatIconKind.Amsat => 10,
+        SatIconKind.Station => 12,
+        SatIconKind.Geo => 10.5,
+        SatIconKind.Heo => 10,
         _ => 8.5,
     };
 

@@ -62,8 +62,8 @@ public sealed class SpotIcon : Control
         SpotSourceKind.Sota => SpotGlyph.Sota,
         SpotSourceKind.Wwff => SpotGlyph.Wwff,
         SpotSourceKind.Llota => SpotGlyph.Llota,
-        SpotSourceKind.Dx => SpotGlyph.Dx,
-        SpotSourceKind.Heat => SpotGlyph.Heat,
+        SpotSourceKind.DxSummit => SpotGlyph.Dx,
+        SpotSourceKind.DxHeat => SpotGlyph.Heat,
         SpotSourceKind.Telnet => SpotGlyph.Telnet,
         _ => SpotGlyph.Program
     };
@@ -75,8 +75,8 @@ public sealed class SpotIcon : Control
         SpotSourceKind.Sota => SotaColor,
         SpotSourceKind.Wwff => WwffColor,
         SpotSourceKind.Llota => LlotaColor,
-        SpotSourceKind.Dx => DxColor,
-        SpotSourceKind.Heat => HeatColor,
+        SpotSourceKind.DxSummit => DxColor,
+        SpotSourceKind.DxHeat => HeatColor,
         SpotSourceKind.Telnet => TelnetColor,
         _ => OtherProgramColor
     };

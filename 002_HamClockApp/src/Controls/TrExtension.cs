@@ -15,12 +15,16 @@ public sealed class TrExtension : MarkupExtension
         Key = key;
         Text = text;
     }
+    /// <summary>For the named form used in XAML: Group=..., Key=..., Fallback=...</summary>
+    public TrExtension() : this("", "", "") { }
     public string Section { get; set; }
+    public string Group { get => Section; set => Section = value; }
+    public string Fallback { get => Text; set => Text = value; }
     public string Key { get; set; }
     public string Text { get; set; }
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-        return Lang.getText(section: Section, key: Key, fallback: Text);
+        return Lang.getText(sect: Section, key: Key, defVal: Text);
     }
 
 }

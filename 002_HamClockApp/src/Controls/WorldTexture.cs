@@ -6,7 +6,7 @@ using Avalonia.Rendering.SceneGraph;
 using Avalonia.Rendering.Utilities;
 using Avalonia.Threading;
 using HamClock.Core.Geo;
-using HamClock.Core.Util;
+//X1
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -44,9 +44,11 @@ public sealed class AppSettings
     }
 
     /// <summary><c>AUTO</c>, or an interface language code.</summary>
+    public const string LanguageAuto = "AUTO";
+
     public string Language
     {
-        get => _ini.Read("LANGUAGE", "CURRENT", "AUTO");
+        get => _ini.Read("LANGUAGE", "CURRENT", LanguageAuto);
         set => _ini.Write("LANGUAGE", "CURRENT", value.Trim());
     }
 
@@ -124,6 +126,9 @@ public sealed class AppSettings
         get => _ini.Read("WSJTX", "MODE", "AUTO").ToUpperInvariant();
         set => _ini.Write("WSJTX", "MODE", value);
     }
+
+    /// <summary>AUTO (port from the UDP_hub) or PORT (the port typed in the settings).</summary>
+    public static string NormalizeWsjtxModeCode(string code) => code.Trim().ToUpperInvariant() == "AUTO" ? "AUTO" : "PORT";
 
     public int WsjtxPort
     {
@@ -385,14 +390,17 @@ public sealed class AppSettings
     {
         // Any value other than LANDSCAPE or PORTRAIT, including an empty one, reads as AUTO; case
         // and spaces in the file are ignored.
-        get => _ini.Read("LAYOUT", "ORIENTATION", "AUTO").Trim().ToUpperInvariant() switch
-        {
-            "LANDSCAPE" => "LANDSCAPE",
-            "PORTRAIT" => "PORTRAIT",
-            _ => "AUTO",
-        };
+        get => NormalizeOrientation(_ini.Read("LAYOUT", "ORIENTATION", "AUTO"));
         set => _ini.Write("LAYOUT", "ORIENTATION", value);
     }
+
+    /// <summary>LANDSCAPE, PORTRAIT, or AUTO for anything else.</summary>
+    public static string NormalizeOrientation(string code) => code.Trim().ToUpperInvariant() switch
+    {
+        "LANDSCAPE" => "LANDSCAPE",
+        "PORTRAIT" => "PORTRAIT",
+        _ => "AUTO",
+    };
 
     /// <summary>
     /// Nothing reaches the disk until this is called; every setter only changes the in-memory ini.

@@ -244,27 +244,25 @@ public sealed class OmniRigClient : IRigLink, IAsyncDisposable
 
     private static (RigMode, bool) FromOmniRig(int m) => m switch
     {
-        PmSsbU => (RigMode.Ssb, false),
-        PmSsbL => (RigMode.Lsb, false),
-        PmCwU => (RigMode.Cw, false),
-        PmCwL => (RigMode.CwR, false),
-        PmDigU => (RigMode.Ssb, true),
-        PmDigL => (RigMode.Lsb, true),
-        PmAm => (RigMode.Am, false),
-        PmFm => (RigMode.Fm, false),
+        PmSsbU => (RigMode.USB, false),
+        PmSsbL => (RigMode.LSB, false),
+        PmCwU => (RigMode.CW, false),
+        PmCwL => (RigMode.CWR, false),
+        PmDigU => (RigMode.USB, true),
+        PmDigL => (RigMode.LSB, true),
+        PmAm => (RigMode.AM, false),
+        PmFm => (RigMode.FM, false),
         _ => (RigMode.Unknown, false),
     };
 
     private static int? ToOmniRig(RigMode mode, bool data, long hz) => mode switch
     {
-        RigMode.Ssb => data ? PmDigU : PmSsbU,
-        RigMode.Lsb => data ? PmDigL : PmSsbL,
-        RigMode.Cw => PmCwU,
-        RigMode.CwR => PmCwL,
-        RigMode.DataLsb => PmDigL,
-        RigMode.DataUsb => PmDigU,
-        RigMode.Am => PmAm,
-        RigMode.Fm => PmFm,
+        RigMode.USB => data ? PmDigU : PmSsbU,
+        RigMode.LSB => data ? PmDigL : PmSsbL,
+        RigMode.CW => PmCwU,
+        RigMode.CWR => PmCwL,
+        RigMode.AM => PmAm,
+        RigMode.FM => PmFm,
         _ => null,
     };
 

@@ -15,4 +15,8 @@ public sealed partial class ClusterNodeVm : ObservableObject
     [ObservableProperty] private string _address = "";
     [ObservableProperty] private string _login = "";
     [ObservableProperty] private bool _enabled;
+
+    /// <summary>Editable copy of a saved node; the address in the form TryParseAddress reads back.</summary>
+    public static ClusterNodeVm From(DxClusterNode n) =>
+        new() { Original = n, Address = n.Name, Login = n.Login, Enabled = n.Enabled };
 }

@@ -11,59 +11,6 @@ namespace HamClock.App.ViewModels;
 /// <summary>Owns the clocks and drives the Phase 1 data fetches.</summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>Selected activations-source header row.</summary>
-    [ObservableProperty] private SpotRow? _selectedActivation;
-
-    /// <summary>The selected source header.</summary>
-    [ObservableProperty] private string _activationsHeader = "";
-
-    /// <summary>Latest VOACAP prediction (or null while computing).</summary>
-    [ObservableProperty] private VoacapPrediction? _prediction;
-
-    /// <summary>Status message under the graph (error or "loading").</summary>
-    [ObservableProperty] private string _voacapMessage = "";
-
-    /// <summary>True while a prediction is being computed.</summary>
-    [ObservableProperty] private bool _voacapBusy;
-
-    /// <summary>Hour of day the graph is showing ("now" by default).</summary>
-    [ObservableProperty] private int _currentHour;
-
-    /// <summary>Which band (MHz) the graph is highlighting.</summary>
-    [ObservableProperty] private int _markedBand;
-
-    /// <summary>The graph header summary.</summary>
-    [ObservableProperty] private string _voacapSummary = "";
-
-    /// <summary>Selected mode index into <see cref="VoacapPresets.Modes"/>.</summary>
-    [ObservableProperty] private int _voacapModeIndex;
-
-    /// <summary>Selected power index into <see cref="VoacapPresets.Powers"/>.</summary>
-    [ObservableProperty] private int _voacapPowerIndex;
-
-    /// <summary>Selected antenna index into <see cref="VoacapPresets.Antennas"/>.</summary>
-    [ObservableProperty] private int _voacapAntennaIndex;
-
-    /// <summary>WSJT-X state.</summary>
-    [ObservableProperty] private string _wsjtxState = "";
-
-    /// <summary>WSJT-X UDP listen endpoint.</summary>
-    [ObservableProperty] private string _wsjtxListen = "";
-
-    /// <summary>Whether WSJT-X is transmitting.</summary>
-    [ObservableProperty] private bool _wsjtxTransmitting;
-
-    /// <summary>Whether WSJT-X is decoding.</summary>
-    [ObservableProperty] private bool _wsjtxActive;
-
-    /// <summary>Decodes-tab filter toggle.</summary>
-    [ObservableProperty] private bool _decodesOnlyCq;
-
-    /// <summary>Decodes-list summary.</summary>
-    [ObservableProperty] private string _decodesCount = "0 decodes";
-
-    /// <summary>Selected decode row.</summary>
-    [ObservableProperty] private DecodeRow? _selectedDecode;
     partial void OnMyCallChanged(string value) => OnPropertyChanged(nameof(HasMyCall));
     partial void OnMyFlagChanged(string value) => OnPropertyChanged(nameof(HasMyFlag));
     partial void OnDxOperatorChanged(string value) => OnPropertyChanged(nameof(HasDxOperator));
@@ -86,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         Settings.MapSatellites = value;
         // Forced so satellites appear or disappear at once rather than at the next scheduled tick.
-        TickSatellites(DateTime.UtcNow, force: true);
+        TickSatellites(DateTime.UtcNow, full: true);
     }
     partial void OnShowMoonChanged(bool value) => Settings.MapMoon = value;
     partial void OnShowCountriesChanged(bool value) => Settings.MapCountries = value;
@@ -172,7 +119,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(HasSelectedSat));
         OnPropertyChanged(nameof(SatFocusText));
         // Forced so the map and focus text follow the new selection immediately.
-        TickSatellites(DateTime.UtcNow, force: true);
+        TickSatellites(DateTime.UtcNow, full: true);
         SatSelectionChanged?.Invoke();
     }
     /// <summary>
@@ -317,22 +264,4 @@ public sealed partial class MainViewModel : ObservableObject
             SelectTarget(target);
         }
     }
-
-    /// <summary>
-    /// Tapping the map: near an overlay mark → select it; otherwise try as a
-    /// callsign target (the FT8-map drill-down) if there is one there, else
-    /// fall back to an ad-hoc point.
-    /// </summary>
-    [RelayCommand]
-    private void MapClick(GeoPoint point) => HandleMapHit(mapView.HitTest(point));
-
-    /// <summary>
-    /// Resolves a tap against the <i>real</i> projection, so tapping a mark's
-    /// label or its rendered pixel works too — not only the hidden hit target
-    /// (which is kept smaller than the glyph so it stays in its own cell).
-    /// Falls back to the hidden hit point, then to a plain geographic hit.
-    /// </summary>
-    [RelayCommand]
-    private void MapPointClick(MapPoint point)
-        => HandleMapHit(mapView.HitTest(point.X, point.Y) ?? mapView.HitTest(point.Geo));
 }

@@ -145,7 +145,6 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _logbookSourceText = "";
     public ObservableCollection<QsoRow> QsoRows { get; } = new();
     [ObservableProperty] private string _qsoSummary = Lang.getText("DalvoBex", "QsoNoLogbook", "no logbook - the list shows the QSOs of the Rig and Log logbook");
-    private string _ralDxCall = "";
 
     // ---- Propagacja i pogoda kosmiczna ----
     private readonly SolarService _solar = new();
@@ -199,29 +198,37 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _modePhone = true;
     [ObservableProperty] private bool _modeData = true;
     [ObservableProperty] private string _clusterCount = "";
+    /// <summary>The selected source header.</summary>
     [ObservableProperty] private string _activationsHeader = Lang.getText("Spots", "ActivationsHeader", "ACTIVATIONS");
 
     // ---- VOACAP ----
     private readonly VoacapEngine _voacap = new(Array.Empty<string>());
     private readonly SsnForecast _ssnForecast = new();
+    /// <summary>Status message under the graph (error or "loading").</summary>
     [ObservableProperty] private string _voacapMessage = VoacapClickHint;
+    /// <summary>Hour of day the graph is showing ("now" by default).</summary>
     [ObservableProperty] private int _currentHour = DateTime.UtcNow.Hour;
+    /// <summary>Which band (MHz) the graph is highlighting.</summary>
     [ObservableProperty] private int _markedBand = -1;
+    /// <summary>The graph header summary.</summary>
     [ObservableProperty] private string _voacapSummary = "";
     private string _ralVoacapKey = "";
 
     // ---- WSJT-X ----
     private readonly WsjtxService _wsjtx = new();
     private readonly Lock _wsjtxLock = new();
-    private readonly List<(WsjtxDecode, WsjtxText, long, DateTime)> _decodes = new();
+    private readonly List<(WsjtxDecode Decode, WsjtxText Text, long Freq, DateTime At)> _decodes = new();
     /// <summary>
     /// Callsign lookups for grids ignore letter case, so the same station in different case shares
     /// one entry.
     /// </summary>
-    private readonly Dictionary<string, (string, DateTime)> _gridCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (string Grid, DateTime At)> _gridCache = new(StringComparer.OrdinalIgnoreCase);
     public ObservableCollection<DecodeRow> Decodes { get; } = new();
+    /// <summary>WSJT-X state.</summary>
     [ObservableProperty] private string _wsjtxState = "WSJT-X: " + Lang.getText("Wsjtx", "NoPackets", "no packets");
+    /// <summary>WSJT-X UDP listen endpoint.</summary>
     [ObservableProperty] private string _wsjtxListen = "";
+    /// <summary>Decodes-list summary.</summary>
     [ObservableProperty] private string _decodesCount = "";
 
     private void InitStation()

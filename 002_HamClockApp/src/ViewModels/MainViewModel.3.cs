@@ -18,7 +18,7 @@ using HamClock.Core.Infrastructure;
 using HamClock.Core.DalvoBex;
 using HamClock.Core.Psk;
 using HamClock.Core.Satellites;
-using HamClock.Core.Solar;
+//X2
 using HamClock.Core.Spots;
 using static HamClock.Core.Bands;
 
@@ -248,7 +248,7 @@ public sealed partial class MainViewModel
     private void LoadMapOptions()
     {
         _mapView = Settings.MapView;
-        _mapStyle = Enum.TryParse<WorldMapStyleKind>(Settings.MapStyle, true, out var st) ? st : WorldMapStyleKind.Blue;
+        _mapStyle = Enum.TryParse<WorldMapStyleKind>(Settings.MapStyle, true, out var st) ? st : WorldMapStyleKind.Radio;
         _mapStyleIndex = (int)_mapStyle;
         _showGrid = Settings.MapGrid;
         _showNight = Settings.MapNight;
@@ -498,7 +498,7 @@ public sealed partial class MainViewModel
             {
                 var entity = db.Lookup(d.Call);
                 var worked = idx.Count > 0 && entity is not null
-                    ? (idx.IsWorkedDxcc(entity.Number) ? WorkedStatus.Confirmed : WorkedStatus.NewDxcc) : 0;
+                    ? (idx.IsWorkedDxcc(entity.Number) ? WorkedStatus.Worked : WorkedStatus.NewDxcc) : 0;
                 return new DxpeditionRow(d, now, entity, worked);
             }).ToList();
         Replace(Dxpeditions, rows);

@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The cached trail is reused only while it is younger than TrailRefresh and not from the
         // future; the current position is then appended so the trail still ends at the satellite.
         // Geostationary satellites are never cached and get an empty trail.
-        if (cls != OrbitClass.Geostationary && _trailCache.TryGetValue(sat.Norad, out var cached)
+        if (cls != OrbitClass.Geo && _trailCache.TryGetValue(sat.Norad, out var cached)
             && now >= cached.Item1 && now - cached.Item1 < TrailRefresh)
         {
             trail = new List<MapSatPoint>(cached.Item2.Count + 1);
@@ -133,7 +133,7 @@ public sealed partial class MainViewModel : ObservableObject
         else
         {
             trail = BuildTrail(p, now, cls);
-            if (cls != OrbitClass.Geostationary)
+            if (cls != OrbitClass.Geo)
                 _trailCache[sat.Norad] = (now, trail);
         }
 
@@ -148,7 +148,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         Satellite sat = p.Satellite;
         var trail = new List<MapSatPoint>(96);
-        if (cls != OrbitClass.Geostationary)
+        if (cls != OrbitClass.Geo)
         {
             double span = SatOrbits.TrailMinutes(sat.Tle) * 60;
             // Steps are the smaller of 20 s and an eighth of the span, so a 10 min span (600 s)
@@ -309,6 +309,31 @@ public sealed partial class MainViewModel : ObservableObject
 
         await _psk.StartAsync(MyCall);
         PskStatus = _psk.StatusText;
+    }
+
+    /// <summary>
+    /// 1 Hz tick: the heard-me / I-heard lists, the map snapshot and the summary from the service's
+    /// buffer; rebuilt when a spot came in, and once a minute so ages and retention follow the clock.
+    /// </summary>
+    private void TickPsk(DateTime now)
+    {
+        if (!_pskDirty && now.Second != 0) return;
+        _pskDirty = false;
+        _pskSnapshot = _psk.Snapshot();
+        var me = new List<PskRow>();
+        var heard = new List<PskRow>();
+        foreach (PskSpot s in _pskSnapshot)
+        {
+            string grid = s.OtherGrid.Length > 6 ? s.OtherGrid[..6] : s.OtherGrid;
+            string distance = Home is { } h && Maidenhead.TryToLatLon(grid, out double lat, out double lon)
+                ? Fmt.Distance(Maidenhead.DistanceKm(h.Lat, h.Lon, lat, lon), Settings.Miles) : "";
+            var row = new PskRow(s, distance, Fmt.Age(s.TimeUtc, now), Core.Dxcc.DxccDatabase.Shared.Lookup(s.OtherCall)?.FlagCode);
+            (s.Direction == PskDirection.HeardMe ? me : heard).Add(row);
+        }
+        Replace(PskHeardMe, me);
+        Replace(PskIHeard, heard);
+        PskSummary = Lang.formatText("Psk", "Summary", "heard me: {0} · I heard: {1}", me.Count, heard.Count);
+        _mapDirty = true;
     }
 
     private void AddPskPoints(List<MapPoint> list, DateTime now, ref long order)

@@ -4,10 +4,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HamClock.App.Controls;
 using HamClock.App.Services;
-using HamClock.App.Utilities;
+//X3
 using HamClock.Core;
-using HamClock.Core.Common;
-using HamClock.Core.Grid;
+//X4
+//X5
 using HamClock.Core.Propagation;
 using HamClock.Core.Rig;
 using HamClock.Core.Spots;
@@ -16,7 +16,7 @@ using System.Diagnostics;
 using HamClock.Core.DalvoBex;
 using HamClock.Core.Infrastructure;
 using Avalonia.Media;
-using HamClock.App.Assets;
+//X6
 
 namespace HamClock.App.ViewModels;
 
@@ -160,7 +160,7 @@ public sealed partial class MainViewModel
     private void StartSolar()
     {
         // If the saved image file is no longer in the list, the first image is used.
-        int i = SdoImages.ToList().FindIndex(s => s.File == Settings.SdoImage);
+        int i = SdoImages.ToList().FindIndex(s => s.M == Settings.SdoImage);
         _sdoIndex = i < 0 ? 0 : i;
         OnPropertyChanged(nameof(SdoIndex));
 

@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject
     private bool ModeVisible(string mode) => SpotModes.Classify(mode) switch
     {
         SpotModeClass.Cw => ModeCw,
-        SpotModeClass.Phone or SpotModeClass.Mixed => ModePhone,
+        SpotModeClass.Phone or SpotModeClass.Fm => ModePhone,
         SpotModeClass.Data => ModeData,
         _ => true
     };
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 SpotModeClass.Cw => 1,
                 SpotModeClass.Data => 2,
-                SpotModeClass.Phone or SpotModeClass.Mixed => 0,
+                SpotModeClass.Phone or SpotModeClass.Fm => 0,
                 _ => (int?)null
             }
             : null;

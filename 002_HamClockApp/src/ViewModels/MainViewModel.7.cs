@@ -59,9 +59,9 @@ public sealed partial class MainViewModel : ObservableObject
         // The spot's own mode class overrides the selected preset so the SNR threshold fits what
         // was actually heard. Index 0 is SSB, 1 is CW and 2 is FT8/FT4, matching the tuple order
         // used for the radio SNR values below.
-        if (mc == SpotModeClass.Ft8Ft4) mode = 2;
+        if (mc == SpotModeClass.Data) mode = 2;
         else if (mc == SpotModeClass.Cw) mode = 1;
-        else if (mc == SpotModeClass.Ssb) mode = 0;          // SSB mode in RBN
+        else if (mc == SpotModeClass.Phone) mode = 0;          // SSB mode in RBN
 
         // RAL: radio parameters overwrite presets radii (settings used without radio)
         double snr = _ralSnr is { } ss ? mode switch
@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // In these engine states the prediction is sampled locally and returned at once. No await
         // happens, so no sequence check or busy flag is needed.
-        if (_voacap.State is VoacapEngineState.Ready or VoacapEngineState.Oplb)
+        if (_voacap.State is VoacapEngineState.Disabled or VoacapEngineState.Unavailable)
         {
             Prediction = VoacapPrediction.Sample(req);  // Sampling only - no OPLB IPC
             VoacapMessage = _voacap.StatusText;
@@ -98,10 +98,10 @@ public sealed partial class MainViewModel : ObservableObject
             if (seq != _voacapSeq) return;             // was superseded by a newer request
             if (pred == null)
             {
-                // A null result while the engine has moved into Ready or Oplb shows the engine
+                // A null result while the engine has moved into Disabled or Unavailable shows the engine
                 // status. Otherwise the last error is shown, with "superseded" as the fallback
                 // text.
-                VoacapMessage = _voacap.State is VoacapEngineState.Ready or VoacapEngineState.Oplb
+                VoacapMessage = _voacap.State is VoacapEngineState.Disabled or VoacapEngineState.Unavailable
                     ? _voacap.StatusText
                     : "VOACAP: " + Lang.formatText( "Voacap","NoResult", "no result ({0})", _voacap.LastError ?? Lang.getText( "Voacap","Superseded", "request superseded"));
                 return;
@@ -227,6 +227,14 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>QSO logged in WSJT-X: a notice only; Rig and Log writes it to the logbook (UDP_hub).</summary>
+    private void LogQso(WsjtxQsoLogged q)
+    {
+        var band = Bands.NameOf((long)q.TxFrequencyHz);
+        Log.Add($"WSJT-X: QSO {q.DxCall} {band} {q.Mode}");
+        ShowToast("WSJT-X: " + Lang.formatText("DalvoBex", "Logged", "logged {0} · {1} {2}", q.DxCall, band, q.Mode), 8);
+    }
+
     private void UpdateWsjtxState(WsjtxInstance inst)
     {
         var st = inst.Status;
@@ -286,8 +294,8 @@ public sealed partial class MainViewModel : ObservableObject
             // Worked status is looked up only when the log index has entries. With an empty log
             // every station counts as new.
             var st = (t.From.Length > 0 && worked.Count > 0)
-                ? worked.StatusOf(t.From, Bands.NameOf(freq), SpotModeClass.Ft8Ft4, ent?.Number ?? 0)
-                : WorkedStatus.New;
+                ? worked.StatusOf(t.From, Bands.NameOf(freq), SpotModeClass.Data, ent?.Number ?? 0)
+                : WorkedStatus.Unknown;
             // Target distance: from a grid or a prefix call (same rule as for spots).
             double? km = null;
             // A distance is shown only when the location was computed from a grid or prefix, the
@@ -378,7 +386,7 @@ public sealed partial class MainViewModel : ObservableObject
         await Task.Yield();          // Not blocking the UI event
         // Free text is refused unless it is a CQ or addressed to this station. Other standard
         // messages may be replied to.
-        if (!d.IsCq && !d.IsToMe && d.Text.Kind == WsjtxTextKind.FreeText)
+        if (!d.IsCq && !d.IsToMe && d.Text.Kind == WsjtxTextKind.Other)
         {
             ShowToast(Lang.getText("Wsjtx","ReplyOnlyCq", "You can reply only to a CQ or to a call to your callsign"), 6);
             return;

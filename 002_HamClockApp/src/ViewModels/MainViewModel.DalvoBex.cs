@@ -340,7 +340,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Znak DX ostatnio wskazany przez Rig and Log.</summary>
-    private string? _ralDxCall;
+    private string _ralDxCall = "";
 
     /// <summary>Zapamiętuje znak DX wskazany przez Rig and Log; zmiana odświeża spoty.</summary>
     private void SetRalDxCall(string call)
@@ -437,6 +437,29 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Kolejka komend z Rig and Log: wykonywane jedna po drugiej.</summary>
     public void DalvoBexCommand(string cmd, string arg)
         => _ralQueue = RunDalvoBexCommandAsync(_ralQueue, cmd, arg);
+
+    /// <summary>Jedna komenda z kolejki: czeka na poprzednią, błąd tylko do logu.</summary>
+    private async Task RunDalvoBexCommandAsync(Task prev, string cmd, string arg)
+    {
+        await prev;
+        if (_shutdown) return;
+        try
+        {
+            switch (cmd)
+            {
+                case "CONFIG": await ApplyDalvoBexConfigAsync(arg); break;
+                case "RELOAD": ReloadLogbook(arg); break;
+                case "QSO_ADDED": _logWatcher?.Add(arg); break;
+                case "RIG": ApplyDalvoBexRadio(arg); break;
+                case "DX": ApplyDalvoBexDx(arg); break;
+                case "BYE":
+                    EndDalvoBexLink("BYE");
+                    CloseWithDalvoBex("BYE");
+                    break;
+            }
+        }
+        catch (Exception ex) { Log.AddException(ex, "Rig and Log - " + cmd); }
+    }
 
     /// <summary>Oznacza Rig and Log jako prowadzącego i przejmuje od niego stan radia.</summary>
     private void MarkDalvoBexLinked()

@@ -181,7 +181,6 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _tcpWasConnected;
     private DateTime _tcpLostUtc;
     private const string DalvoBexDxSource = "Rig and Log";
-    private string? _logbookOverride;
 
     private DispatcherTimer? _solarTimer;
 
@@ -215,6 +214,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private SpotRow? _selectedSpot;
 
+    /// <summary>Selected activations-source header row.</summary>
     [ObservableProperty]
     private SpotRow? _selectedActivation;
 
@@ -226,18 +226,23 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private int _voacapSeq;
 
+    /// <summary>Latest VOACAP prediction (or null while computing).</summary>
     [ObservableProperty]
     private VoacapPrediction? _prediction;
 
+    /// <summary>True while a prediction is being computed.</summary>
     [ObservableProperty]
     private bool _voacapBusy;
 
+    /// <summary>Selected mode index into <see cref="VoacapPresets.Modes"/>.</summary>
     [ObservableProperty]
     private int _voacapModeIndex;
 
+    /// <summary>Selected power index into <see cref="VoacapPresets.Powers"/>.</summary>
     [ObservableProperty]
     private int _voacapPowerIndex;
 
+    /// <summary>Selected antenna index into <see cref="VoacapPresets.Antennas"/>.</summary>
     [ObservableProperty]
     private int _voacapAntennaIndex;
 
@@ -275,15 +280,19 @@ public sealed partial class MainViewModel : ObservableObject
     private volatile WsjtxStatus _wsjtxStatusMsg;
     private DateTime _wsjtxLastPacket;
 
+    /// <summary>Whether WSJT-X is transmitting.</summary>
     [ObservableProperty]
     private bool _wsjtxTransmitting;
 
+    /// <summary>Whether WSJT-X is decoding.</summary>
     [ObservableProperty]
     private bool _wsjtxActive;
 
+    /// <summary>Decodes-tab filter toggle.</summary>
     [ObservableProperty]
     private bool _decodesOnlyCq;
 
+    /// <summary>Selected decode row.</summary>
     [ObservableProperty]
     private DecodeRow? _selectedDecode;
 }

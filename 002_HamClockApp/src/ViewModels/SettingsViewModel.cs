@@ -15,11 +15,11 @@ public sealed partial class SettingsViewModel : ObservableObject
     private readonly AppSettings _s;
     private readonly List<string> _languageCodes;
 
-    public SettingsViewModel(AppSettings s, string rigNow, IReadOnlyList<string> ontLocalities,
+    public SettingsViewModel(AppSettings s, string rigNow, DalvoBexConfig? ral,
+                             Func<Task<DalvoBexConfig?>>? refreshRal = null,
                              RalConnection? connection = null,
                              string? ralDir = null,
-                             IReadOnlyList<string>? languageCodes = null,
-                             Func<Task<DalvoBexConfig?>>? refreshRal = null)
+                             IReadOnlyList<string>? languageCodes = null)
     {
         _s = s;
         _refreshRal = refreshRal;
@@ -28,19 +28,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Entry 0 is the Auto setting, so every real language code is shifted by one position in
         // this list.
         _languageCodes = [AppSettings.LanguageAuto, .. (languageCodes ?? Lang.Available())];
-        _connection = connection ?? new RalConnection(
-            (net, host, port) =>
-            {
-                // The flag chooses between a TCP connection to host and port and the local
-                // connection, which ignores both.
-                if (net)
-                    DalvoBexLocator.Connect(host, port);
-                else
-                    DalvoBexLocator.ConnectLocal();
-            },
-            DalvoBexLocator.Disconnect,
-            () => DalvoBexLocator.LastError,
-            () => DalvoBexLocator.Connecting);
+        // Without a connection (no main window behind the dialog) the connect buttons do nothing.
+        _connection = connection;
         MyCall = s.MyCall;
         MyGrid = s.MyGrid;
         StationFromDalvoBex = s.StationFromDalvoBex;
@@ -92,6 +81,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         Nodes = [];
         foreach (var n in s.ClusterNodes)
             Nodes.Add(ClusterNodeVm.From(n));
+        // The configuration the main window already holds arrives like a refreshed one.
+        if (ral is not null) { _ral = ral; RalChanged(); }
     }
 
     /// <summary>Ponownie wczytuje konfigurację Rig and Log i odœwierza polecenia radia.</summary>
@@ -163,7 +154,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private bool _dalvoBexEnabled;
     [ObservableProperty] private bool _sendCallToLogger;
     [ObservableProperty] private bool _closeWithDalvoBex;
-    private readonly RalConnection _connection;
+    private readonly RalConnection? _connection;
     [ObservableProperty] private bool _ralNetwork;
     [ObservableProperty] private string _ralTcpHost;
     [ObservableProperty] private int _ralTcpPort;
@@ -597,8 +588,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// These delegates let the window drive the connection without calling DalvoBexLocator
-    /// directly. The constructor builds this default from DalvoBexLocator when none is passed in.
+    /// These delegates let the window drive the connection through the main view model's
+    /// Rig and Log link.
     /// </summary>
     public sealed record RalConnection(
         Action<bool, string, int> Connect,
