@@ -15,6 +15,10 @@ public sealed class PskReporterService : IAsyncDisposable
     public const string Host = "mqtt.pskreporter.info";
     public const int Port = 1883;
 
+    /// <summary>Adres brokera — domyślnie publiczny serwer; program bierze go z ini ([PSK] HOST/PORT).</summary>
+    public string BrokerHost { get; set; } = Host;
+    public int BrokerPort { get; set; } = Port;
+
     private readonly Lock _sync = new();
     private readonly List<PskSpot> _spots = [];
     private CancellationTokenSource? _cts;
@@ -125,7 +129,7 @@ public sealed class PskReporterService : IAsyncDisposable
                 await using var mqtt = new MiniMqttClient { KeepAliveSeconds = 60 };
                 mqtt.MessageReceived += (topic, payload) => OnMessage(topic, payload.Span);
                 // clientId z bazowego znaku i losowej końcówki
-                await mqtt.ConnectAsync(Host, Port, $"hamclock-{BaseCall(call).ToLowerInvariant()}-{Random.Shared.Next(1000, 9999)}", ct).ConfigureAwait(false);
+                await mqtt.ConnectAsync(BrokerHost, BrokerPort, $"hamclock-{BaseCall(call).ToLowerInvariant()}-{Random.Shared.Next(1000, 9999)}", ct).ConfigureAwait(false);
                 await mqtt.SubscribeAsync(Topics(call), ct).ConfigureAwait(false);
                 SetStatus(true, Lang.getText("Psk", "Live", "PSKReporter live (MQTT)"));
                 await mqtt.RunAsync(ct).ConfigureAwait(false); // wraca tylko przez rozłączenie / stop

@@ -227,6 +227,10 @@ public sealed class AppSettings
         set => _ini.Write("PSK", "ENABLED", value);
     }
 
+    /// <summary>The PSK Reporter MQTT broker; the ini can point it at another one (e.g. a local mosquitto).</summary>
+    public string PskHost => _ini.Read("PSK", "HOST", HamClock.Core.Psk.PskReporterService.Host);
+    public int PskPort => _ini.ReadInt("PSK", "PORT", HamClock.Core.Psk.PskReporterService.Port);
+
     /// <summary>Map display settings.</summary>
     public MapViewKind MapView
     {

@@ -307,6 +307,8 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
+        _psk.BrokerHost = Settings.PskHost;
+        _psk.BrokerPort = Settings.PskPort;
         await _psk.StartAsync(MyCall);
         PskStatus = _psk.StatusText;
     }
