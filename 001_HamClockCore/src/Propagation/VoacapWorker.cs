@@ -68,7 +68,7 @@ public static class VoacapWorker
             return id + " ERR bad request";
         try
         {
-            var r = Voacap.Predict(new VoacapRequest
+            var r = Voacap.Predict(new ElfroVoacap.VoacapRequest
             {
                 TxLatitude = v[0], TxLongitude = v[1], RxLatitude = v[2], RxLongitude = v[3],
                 Year = (int)v[4], Month = month, Ssn = v[6], TxPowerWatts = v[7],
@@ -324,7 +324,7 @@ public static class VoacapWorker
                 {
                     try
                     {
-                        foreach (var h in Voacap.Predict(new VoacapRequest
+                        foreach (var h in Voacap.Predict(new ElfroVoacap.VoacapRequest
                         {
                             TxLatitude = s.Lat, TxLongitude = s.Lon,
                             RxLatitude = s.LatMin + i / cols * s.Step, RxLongitude = Lon180(-180 + i % cols * s.Step),
