@@ -93,11 +93,15 @@ public static class Voacap
         return new VoacapResult(hours);
     }
 
-    /// <summary>Critical frequency of F2 (MHz): night floor rising to a day value, both growing with SSN.</summary>
+    /// <summary>
+    /// Critical frequency of F2 (MHz): a night value that sinks towards local midnight, rising from
+    /// dawn twilight to a day value; both grow with SSN.
+    /// </summary>
     static double FoF2(double ssn, double cosZenith)
     {
-        double night = 3 + 0.015 * ssn, day = 5 + 0.05 * ssn;
-        return night + (day - night) * Math.Sqrt(Math.Max(0, cosZenith));
+        double night = 2.5 + 0.015 * ssn, day = 5 + 0.05 * ssn;
+        var sun = Math.Pow(Math.Clamp((cosZenith + 0.3) / 1.3, 0, 1), 0.8);
+        return night * (1 + 0.2 * Math.Min(0, cosZenith)) + (day - night) * sun;
     }
 
     /// <summary>
