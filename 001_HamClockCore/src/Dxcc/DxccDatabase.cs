@@ -49,7 +49,7 @@ public sealed class DxccDatabase
     private readonly int _maxPrefixLength;
 
     /// <summary>Wymagana atrybucja cty.csv; pełny tekst licencji w <see cref="CtyLicense"/>.</summary>
-    public const string CtyAttribution = "Country files (cty.csv) © Example Author XX0XX, https://countryfiles.example (MIT)";
+    public const string CtyAttribution = "Country files (cty.csv) © 1994- Jim Reisert AD1C, http://www.country-files.com (MIT)";
 
     /// <summary>Pełny tekst licencji cty.csv (zasób cty_LICENSE.txt).</summary>
     public static string CtyLicense => LicenseText.Value;
