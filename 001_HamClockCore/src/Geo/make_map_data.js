@@ -90,8 +90,8 @@ fs.writeFileSync(path.join(__dirname, 'world.mapv'), Buffer.concat(parts));
 
 // Countries of the 50m set: the one holding an entity's point gives its flag (ISO 3166 alpha-2)
 // when the name does not, and the size of the polygon holding it (or the largest one of its name)
-// the label's zoom; entities
-// inside a polygon owned by a country of their own name (Vatican in Italy) get the last zoom.
+// the label's zoom; entities inside a polygon owned by a country of that name (Vatican in Italy)
+// get the last zoom.
 const c50 = atlas('countries-50m');
 const shapes = topo.feature(c50, c50.objects.countries).features
     .flatMap(f => polygonsOf(f.geometry).map(p => ({ flag: iso.numericToAlpha2(f.id) || '', rings: flat(p) })));
