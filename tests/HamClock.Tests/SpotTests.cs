@@ -84,6 +84,20 @@ public class SpotTests
     }
 
     [Fact]
+    public void DxHeatAnswerSkipsBeaconsAndBadLocators()
+    {
+        var list = Parse(SpotSourceKind.DxHeat, """
+            [{"DXCall":"ja1xyz","Frequency":"21074","Date":"10/5/26","Time":"12:05","Spotter":"sp5xyz","Mode":"FT8","Comment":"tnx &amp; 73","DXLocator":"PM95"},
+             {"DXCall":"JA1BCN","Frequency":"14100","Date":"10/5/26","Time":"12:06","Beacon":true},
+             {"DXCall":"VK2ABC","Frequency":"14200","Date":"10/5/2026","Time":"1:02","DXLocator":"xx"}]
+            """);
+        Assert.Equal(2, list.Count);
+        var ja = list.Single(s => s.Activator == "JA1XYZ");
+        Assert.Equal(("tnx & 73", "PM95", new DateTime(2026, 5, 10, 12, 5, 0)), (ja.Comments, ja.Grid, ja.TimeUtc));
+        Assert.Null(list.Single(s => s.Activator == "VK2ABC").Grid);
+    }
+
+    [Fact]
     public void MergerJoinsTheSameActivationFromTwoSources()
     {
         var t = Now;
