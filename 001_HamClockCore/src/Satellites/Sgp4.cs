@@ -113,7 +113,7 @@ public sealed class Sgp4
             // --- dscom + dsinit: orbita głęboka (okres >= 225 min) ---
             _deep = true;
             _simple = true;
-            double day = SatGeo.JulianDate(_epoch) - 2433281.5 + 18261.5;   // dni od 1900-01-00 12h
+            double day = SatGeo.JulianDate(_epoch) - 2433281.5 + 18261.5;   // dni od JD 2415020 (1899-12-31 12h)
             double xnodce = (4.5236020 - 9.2422029e-4 * day) % TwoPi;
             double stem = Math.Sin(xnodce), ctem = Math.Cos(xnodce);
             double zcosil = 0.91375164 - 0.03568096 * ctem, zsinil = Math.Sqrt(1 - zcosil * zcosil);
