@@ -6,7 +6,7 @@ using Avalonia.Rendering.SceneGraph;
 using Avalonia.Rendering.Utilities;
 using Avalonia.Threading;
 using HamClock.Core.Geo;
-//X1
+using HamClock.Core.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;

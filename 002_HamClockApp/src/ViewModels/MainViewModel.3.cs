@@ -18,7 +18,7 @@ using HamClock.Core.Infrastructure;
 using HamClock.Core.DalvoBex;
 using HamClock.Core.Psk;
 using HamClock.Core.Satellites;
-//X2
+using HamClock.Core.Propagation;
 using HamClock.Core.Spots;
 using static HamClock.Core.Bands;
 

@@ -4,10 +4,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HamClock.App.Controls;
 using HamClock.App.Services;
-//X3
 using HamClock.Core;
-//X4
-//X5
+using HamClock.Core.Geo;
 using HamClock.Core.Propagation;
 using HamClock.Core.Rig;
 using HamClock.Core.Spots;
@@ -16,7 +14,6 @@ using System.Diagnostics;
 using HamClock.Core.DalvoBex;
 using HamClock.Core.Infrastructure;
 using Avalonia.Media;
-//X6
 
 namespace HamClock.App.ViewModels;
 
