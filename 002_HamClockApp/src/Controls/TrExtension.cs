@@ -15,7 +15,10 @@ public sealed class TrExtension : MarkupExtension
         Key = key;
         Text = text;
     }
+    public TrExtension() : this("", "", "") { }
     public string Section { get; set; }
+    public string Group { get => Section; set => Section = value; }
+    public string Fallback { get => Text; set => Text = value; }
     public string Key { get; set; }
     public string Text { get; set; }
     public override object ProvideValue(IServiceProvider serviceProvider)

@@ -12,17 +12,12 @@ using System.Net.Sockets;
 using Avalonia.Controls.Notifications;
 using Avalonia.Threading;
 using HamClock.App.ViewModels;
-using HamClock.App.Views.Badges;
-using HamClock.Core.Config;
-using HamClock.Core.Database;
-using HamClock.Core.SolarWind;
-using WeatherAlertRecord = HamClock.Core.Database.WeatherAlertRecord;
 
 namespace HamClock.App.Views;
 
 public partial class MainWindow : Window
 {
-    private class MainWindowBuilders
+    private partial class MainWindowBuilders
     {
         /// <summary>
         /// Every binding is resolved by name against the row's DataContext, so a misspelt path
@@ -38,7 +33,7 @@ public partial class MainWindow : Window
                 ColumnDefinitions = new ColumnDefinitions("38,62,*,Auto,44")
             };
             row.Bind(Panel.BackgroundProperty, new Binding("RowBackground"));
-            row.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            row.Bind(ToolTip.TipProperty, new Binding("RowTooltip"));
 
             var time = new TextBlock
             {
@@ -46,7 +41,7 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             time.Classes.Add("mono");
-            time.Bind(TextBlock.TextProperty, new Binding("TimeText"));
+            time.Bind(TextBlock.TextProperty, new Binding("Time"));
             row.Children.Add(time);
 
             var frequency = new TextBlock
@@ -57,8 +52,8 @@ public partial class MainWindow : Window
             };
             frequency.Classes.Add("mono");
             Grid.SetColumn(frequency, 1);
-            frequency.Bind(TextBlock.ForegroundProperty, new Binding("FrequencyBrush"));
-            frequency.Bind(TextBlock.TextProperty, new Binding("FrequencyText"));
+            frequency.Bind(TextBlock.ForegroundProperty, new Binding("BandBrush"));
+            frequency.Bind(TextBlock.TextProperty, new Binding("Freq"));
             row.Children.Add(frequency);
 
             // Callsign, badge and detail sit in Auto columns that never shrink. Clipping keeps
@@ -77,7 +72,7 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            callsign.Bind(TextBlock.TextProperty, new Binding("Callsign"));
+            callsign.Bind(TextBlock.TextProperty, new Binding("Call"));
             middle.Children.Add(callsign);
 
             var badge = new Border
@@ -91,7 +86,7 @@ public partial class MainWindow : Window
             // the callsign.
             badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
             // Hovering the badge shows this tip instead of the row's.
-            badge.Bind(ToolTip.TipProperty, new Binding("BadgeToolTip"));
+            badge.Bind(ToolTip.TipProperty, new Binding("BadgeTip"));
             var badgeText = new TextBlock();
             badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
             badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
@@ -105,8 +100,8 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(detail, 2);
-            detail.Bind(TextBlock.ForegroundProperty, new Binding("DetailBrush"));
-            detail.Bind(TextBlock.TextProperty, new Binding("DetailText"));
+            detail.Bind(TextBlock.ForegroundProperty, new Binding("ProgramBrush"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Reference"));
             middle.Children.Add(detail);
 
             // Trimming works only because this sits in the star column. In an Auto column the text
@@ -131,7 +126,7 @@ public partial class MainWindow : Window
             // This is column 3 of the outer row, the Auto mode column, not column 3 of the middle
             // grid.
             Grid.SetColumn(mode, 3);
-            mode.Bind(TextBlock.TextProperty, new Binding("ModeText"));
+            mode.Bind(TextBlock.TextProperty, new Binding("Mode"));
             row.Children.Add(mode);
 
             var age = new TextBlock
@@ -141,7 +136,7 @@ public partial class MainWindow : Window
             };
             age.Classes.Add("faint");
             Grid.SetColumn(age, 4);
-            age.Bind(TextBlock.TextProperty, new Binding("AgeText"));
+            age.Bind(TextBlock.TextProperty, new Binding("Age"));
             row.Children.Add(age);
 
             return row;

@@ -25,11 +25,11 @@ public partial class MainWindow : Window
         {
             var toggle = new ToggleButton();
             toggle.Classes.Add("chip");
-            toggle.Bind(TemplatedControl.ForegroundProperty, new Binding("Foreground"));
-            toggle.Bind(ContentControl.ContentProperty, new Binding("Title"));
+            toggle.Bind(TemplatedControl.ForegroundProperty, new Binding("Brush"));
+            toggle.Bind(ContentControl.ContentProperty, new Binding("Name"));
             // ToggleButton.IsChecked binds two-way by default, so a click writes back to the
             // item's IsChecked.
-            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn"));
             return toggle;
         }
 
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             // from a shared baseline instead of centring.
             border.VerticalAlignment = VerticalAlignment.Bottom;
             border.CornerRadius = new CornerRadius(1.5, 1.5, 1.5, 1.5);
-            border.Bind(Border.BackgroundProperty, new Binding("Fill"));
+            border.Bind(Border.BackgroundProperty, new Binding("Brush"));
             border.Bind(ToolTip.TipProperty, new Binding("Tip"));
             return border;
         }
@@ -76,23 +76,23 @@ public partial class MainWindow : Window
             grid.Children.Add(sunrise);
             sunrise.Classes.Add("mono");
             sunrise.FontSize = 12d;
-            sunrise.Bind(TextBlock.TextProperty, new Binding("SunriseText"));
+            sunrise.Bind(TextBlock.TextProperty, new Binding("Name"));
 
             var xray = new TextBlock();
             grid.Children.Add(xray);
             Grid.SetColumn(xray, 1);
             xray.FontSize = 12d;
             xray.FontWeight = FontWeight.Bold;
-            xray.Bind(TextBlock.ForegroundProperty, new Binding("XrayForeground"));
-            xray.Bind(TextBlock.TextProperty, new Binding("XrayLabel"));
+            xray.Bind(TextBlock.ForegroundProperty, new Binding("DayBrush"));
+            xray.Bind(TextBlock.TextProperty, new Binding("Day"));
 
             var mufd = new TextBlock();
             grid.Children.Add(mufd);
             Grid.SetColumn(mufd, 2);
             mufd.FontSize = 12d;
             mufd.FontWeight = FontWeight.Bold;
-            mufd.Bind(TextBlock.ForegroundProperty, new Binding("MufdForeground"));
-            mufd.Bind(TextBlock.TextProperty, new Binding("MufdLabel"));
+            mufd.Bind(TextBlock.ForegroundProperty, new Binding("NightBrush"));
+            mufd.Bind(TextBlock.TextProperty, new Binding("Night"));
 
             return grid;
         }

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         };
         // Bindings have no Source, so they resolve against the row's DataContext; each row must
         // receive a station item exposing these property names.
-        flag.Bind(FlagView.CodeProperty, new Binding("CountryCode"));
+        flag.Bind(FlagView.CodeProperty, new Binding("Flag"));
         row.Children.Add(flag);
 
         var names = new StackPanel
@@ -43,12 +43,12 @@ public partial class MainWindow : Window
         Grid.SetColumn(names, 1);
 
         var callsign = new TextBlock { FontWeight = FontWeight.Bold };
-        callsign.Bind(TextBlock.TextProperty, new Binding("Callsign"));
+        callsign.Bind(TextBlock.TextProperty, new Binding("Call"));
         names.Children.Add(callsign);
 
         var location = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         location.Classes.Add("faint");
-        location.Bind(TextBlock.TextProperty, new Binding("Location"));
+        location.Bind(TextBlock.TextProperty, new Binding("ReferenceName"));
         names.Children.Add(location);
 
         row.Children.Add(names);
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         frequency.Classes.Add("mono");
         // Colour and text bind separately; the brush comes from the item, not from a style class.
         frequency.Bind(TextBlock.ForegroundProperty, new Binding("BandBrush"));
-        frequency.Bind(TextBlock.TextProperty, new Binding("Frequency"));
+        frequency.Bind(TextBlock.TextProperty, new Binding("Freq"));
         row.Children.Add(frequency);
 
         var mode = new TextBlock();

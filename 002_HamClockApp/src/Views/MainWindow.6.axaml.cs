@@ -29,8 +29,8 @@ public partial class MainWindow : Window
             Classes = { "faint" },
             FontSize = 10.5,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding("Detail"),
-            [!Visual.IsVisibleProperty] = new Binding("HasDetail")
+            [!TextBlock.TextProperty] = new Binding("Modes"),
+            [!Visual.IsVisibleProperty] = new Binding("HasModes")
         });
         grid.Children.Add(left);
 
@@ -39,13 +39,13 @@ public partial class MainWindow : Window
         right.Children.Add(new TextBlock
         {
             FontSize = 11.5,
-            [!TextBlock.ForegroundProperty] = new Binding("StatusBrush"),
-            [!TextBlock.TextProperty] = new Binding("Status")
+            [!TextBlock.ForegroundProperty] = new Binding("StateBrush"),
+            [!TextBlock.TextProperty] = new Binding("State")
         });
         right.Children.Add(new TextBlock
         {
             Classes = { "faint" },
-            [!TextBlock.TextProperty] = new Binding("Info")
+            [!TextBlock.TextProperty] = new Binding("Detail")
         });
         grid.Children.Add(right);
 

@@ -31,8 +31,8 @@ namespace HamClock.App.Views
                 columns.Add(new ColumnDefinition(new GridLength(0, GridUnitType.Auto)));
                 columns.Add(new ColumnDefinition(new GridLength(46, GridUnitType.Pixel)));
                 root.ColumnDefinitions = columns;
-                root.Bind(Panel.BackgroundProperty, new Binding("_meta"));
-                root.Bind(ToolTip.TipProperty, new Binding("_meta"));
+                root.Bind(Panel.BackgroundProperty, new Binding("RowBrush"));
+                root.Bind(ToolTip.TipProperty, new Binding("Country"));
 
                 // With no column set, this goes into column 0.
                 var versionText = new TextBlock();
@@ -42,7 +42,7 @@ namespace HamClock.App.Views
                 // just once at build time.
                 versionText.Bind(TextBlock.ForegroundProperty, versionText.GetResourceObservable("DimBrush"));
                 versionText.VerticalAlignment = VerticalAlignment.Center;
-                versionText.Bind(TextBlock.TextProperty, new Binding("RustcVersion"));
+                versionText.Bind(TextBlock.TextProperty, new Binding("Time"));
 
                 var helpText = new TextBlock();
                 root.Children.Add(helpText);
@@ -52,13 +52,13 @@ namespace HamClock.App.Views
                 // The 8 px right margin separates the right-aligned hint from the flag.
                 helpText.Margin = new Thickness(0, 0, 8, 0);
                 helpText.VerticalAlignment = VerticalAlignment.Center;
-                helpText.Bind(TextBlock.ForegroundProperty, new Binding("_helpForegroundBinding"));
-                helpText.Bind(TextBlock.TextProperty, new Binding("_helpText"));
+                helpText.Bind(TextBlock.ForegroundProperty, new Binding("MessageBrush"));
+                helpText.Bind(TextBlock.TextProperty, new Binding("Snr"));
 
                 var flag = new FlagView();
                 root.Children.Add(flag);
                 Grid.SetColumn(flag, 2);
-                flag.Bind(FlagView.CodeProperty, new Binding("_flagCode"));
+                flag.Bind(FlagView.CodeProperty, new Binding("Flag"));
                 flag.Width = 18;
                 flag.Height = 12;
                 // The flag's Auto column measures 18 + 5 = 23 px.
@@ -82,23 +82,23 @@ namespace HamClock.App.Views
                 serverGrid.Children.Add(serverVersion);
                 serverVersion.FontWeight = FontWeight.Bold;
                 serverVersion.VerticalAlignment = VerticalAlignment.Center;
-                serverVersion.Bind(TextBlock.TextProperty, new Binding("ServerVersion"));
+                serverVersion.Bind(TextBlock.TextProperty, new Binding("Message"));
 
                 var badge = new Border();
                 serverGrid.Children.Add(badge);
                 Grid.SetColumn(badge, 1);
                 badge.Classes.Add("badge");
                 badge.Margin = new Thickness(5, 0, 0, 0);
-                badge.Bind(Border.BackgroundProperty, new Binding("_rustBadgeBrush"));
+                badge.Bind(Border.BackgroundProperty, new Binding("BadgeBackground"));
                 // A hidden badge takes no layout space, so its Auto column collapses and the build
                 // info moves up beside the version.
-                badge.Bind(Visual.IsVisibleProperty, new Binding("_rustBadgeVisible"));
-                badge.Bind(ToolTip.TipProperty, new Binding("_rustBadgeTooltip"));
+                badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+                badge.Bind(ToolTip.TipProperty, new Binding("BadgeTip"));
 
                 var badgeLabel = new TextBlock();
                 badge.Child = badgeLabel;
-                badgeLabel.Bind(TextBlock.TextProperty, new Binding("_rustBadgeLabel"));
-                badgeLabel.Bind(TextBlock.ForegroundProperty, new Binding("_rustBadgeBrush"));
+                badgeLabel.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+                badgeLabel.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
 
                 var buildInfo = new TextBlock();
                 serverGrid.Children.Add(buildInfo);
@@ -109,7 +109,7 @@ namespace HamClock.App.Views
                 // Build info sits in the only star column of this inner grid, so it is trimmed
                 // first and the version and badge keep their full width.
                 buildInfo.TextTrimming = TextTrimming.CharacterEllipsis;
-                buildInfo.Bind(TextBlock.TextProperty, new Binding("_buildInfo"));
+                buildInfo.Bind(TextBlock.TextProperty, new Binding("Country"));
 
                 var statusMessage = new TextBlock();
                 root.Children.Add(statusMessage);
@@ -117,7 +117,7 @@ namespace HamClock.App.Views
                 statusMessage.Classes.Add("dim");
                 statusMessage.Margin = new Thickness(4, 0, 4, 0);
                 statusMessage.VerticalAlignment = VerticalAlignment.Center;
-                statusMessage.Bind(TextBlock.TextProperty, new Binding("_statusMessage"));
+                statusMessage.Bind(TextBlock.TextProperty, new Binding("Distance"));
 
                 var clockStatus = new TextBlock();
                 root.Children.Add(clockStatus);
@@ -125,7 +125,7 @@ namespace HamClock.App.Views
                 clockStatus.Classes.Add("faint");
                 clockStatus.HorizontalAlignment = HorizontalAlignment.Right;
                 clockStatus.VerticalAlignment = VerticalAlignment.Center;
-                clockStatus.Bind(TextBlock.TextProperty, new Binding("ClockStatus"));
+                clockStatus.Bind(TextBlock.TextProperty, new Binding("Df"));
 
                 return root;
             }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             ApplyLayoutSetting();
             SaveLayout();
         };
-        ModeMenu.Items.Add(item);
+        PanelsMenu.Items.Add(item);
         return item;
     }
 }

@@ -51,6 +51,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        SetRowTemplates();
 
         ClusterList.Tapped += OnSpotTapped;
         PotaList.Tapped += OnSpotTapped;
@@ -253,12 +254,12 @@ public partial class MainWindow : Window
         _panelToggles.Clear();
         if (_dock == null) return;
 
-        items.Add(Header(Lang.getText("Dock", "MenuLayout", "WINDOW LAYOUT")));
-        _miAuto = OrientationItem(Lang.getText("Dock", "LayoutAuto",
+        items.Add(Sep(Lang.getText("Dock", "MenuLayout", "WINDOW LAYOUT")));
+        _miAuto = RadioItem(Lang.getText("Dock", "LayoutAuto",
             "Automatic - by the window shape (taller than wide = vertical)"), "AUTO");
-        _miLandscape = OrientationItem(Lang.getText("Dock", "LayoutLandscape",
+        _miLandscape = RadioItem(Lang.getText("Dock", "LayoutLandscape",
             "Horizontal - map in the middle, panels at the sides"), "LANDSCAPE");
-        _miPortrait = OrientationItem(Lang.getText("Dock", "LayoutPortrait",
+        _miPortrait = RadioItem(Lang.getText("Dock", "LayoutPortrait",
             "Vertical - map on top, two columns of panels below"), "PORTRAIT");
 
         items.Add(new Separator());
@@ -275,7 +276,7 @@ public partial class MainWindow : Window
         items.Add(_miMapWindow);
 
         items.Add(new Separator());
-        items.Add(Header(Lang.getText("Dock", "MenuPresets", "READY LAYOUTS")));
+        items.Add(Sep(Lang.getText("Dock", "MenuPresets", "READY LAYOUTS")));
         foreach (var (key, title) in DockManager.Presets)
         {
             var mi = new MenuItem { Header = title };
@@ -284,7 +285,7 @@ public partial class MainWindow : Window
         }
 
         items.Add(new Separator());
-        items.Add(Header(Lang.getText("Dock", "MenuShow", "SHOW / HIDE")));
+        items.Add(Sep(Lang.getText("Dock", "MenuShow", "SHOW / HIDE")));
         foreach (var it in _dock.Items)
         {
             // A per-iteration copy is captured so each handler toggles its own panel.
@@ -294,8 +295,7 @@ public partial class MainWindow : Window
             {
                 // The panel's own IsShown is flipped here rather than trusting the menu item's
                 // check state, which RefreshPanelsMenu rewrites on each opening.
-                item.IsShown = !item.IsShown;
-                if (item.IsShown) _dock!.Show(item); else _dock!.Hide(item, true);
+                if (!item.IsShown) _dock!.Show(item); else _dock!.Hide(item);
             }, DispatcherPriority.Loaded);
             items.Add(mi);
             _panelToggles.Add((mi, item));
