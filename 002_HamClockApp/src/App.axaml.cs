@@ -236,12 +236,12 @@ public class App : Avalonia.Application
                         else if (settings)
                         {
                             var settingsVm = new SettingsViewModel(
-                                vm.Settings, vm.RigNowText, vm.DalvoBex,
-                                vm.RefreshDalvoBexAsync,
+                                vm.Settings, vm.RigNowText, [],
                                 new SettingsViewModel.RalConnection(
                                     vm.ConnectDalvoBex, vm.DisconnectDalvoBex,
                                     () => vm.DalvoBexConnectionText,
-                                    () => vm.DalvoBexConnecting));
+                                    () => vm.DalvoBexConnecting),
+                                vm.DalvoBex?.AppDir, refreshRal: vm.RefreshDalvoBexAsync);
                             if (settingsRig != null)
                                 settingsVm.RigKind = settingsRig;
                             var dlg = new SettingsWindow { DataContext = settingsVm };

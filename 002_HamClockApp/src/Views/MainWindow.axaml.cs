@@ -98,10 +98,10 @@ public partial class MainWindow : Window
         if (Vm is not { } vm) return;
         try
         {
-            var svm = new SettingsViewModel(vm.Settings, vm.RigNowText, vm.DalvoBex,
-                vm.RefreshDalvoBexAsync,
+            var svm = new SettingsViewModel(vm.Settings, vm.RigNowText, [],
                 new SettingsViewModel.RalConnection(vm.ConnectDalvoBex, vm.DisconnectDalvoBex,
-                    () => vm.DalvoBexConnectionText, () => vm.DalvoBexConnecting));
+                    () => vm.DalvoBexConnectionText, () => vm.DalvoBexConnecting),
+                vm.DalvoBex?.AppDir, refreshRal: vm.RefreshDalvoBexAsync);
             // The handler is held in a local so that exactly the same delegate can be detached
             // when the dialog closes.
             Action onTcp = () => svm.RefreshConnection();

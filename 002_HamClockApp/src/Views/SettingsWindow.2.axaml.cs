@@ -9,11 +9,6 @@ namespace HamClock.App.Views;
 
 public partial class SettingsWindow : Window
 {
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
-
     // One server row: on/off, host:port, login and a remove button.
     internal static readonly IDataTemplate ServerRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildServerRow());
@@ -55,7 +50,7 @@ public partial class SettingsWindow : Window
         Grid.SetColumn(remove, 3);
         remove.Classes.Add("act");
         // The command lives on the SettingsViewModel of the surrounding list.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveServerCommand")
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveNodeCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
