@@ -15,7 +15,6 @@ public sealed class TrExtension : MarkupExtension
         Key = key;
         Text = text;
     }
-    /// <summary>For the named form used in XAML: Group=..., Key=..., Fallback=...</summary>
     public TrExtension() : this("", "", "") { }
     public string Section { get; set; }
     public string Group { get => Section; set => Section = value; }
