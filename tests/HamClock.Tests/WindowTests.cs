@@ -22,6 +22,7 @@ public static class WindowTestApp
         AppBuilder.Configure<HamClock.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
+[Collection("Offline")]
 public class WindowTests
 {
     static readonly string[] Panels =

@@ -10,8 +10,8 @@ public static class Palette
     public static readonly Color Accent = Color.Parse("#FF9F2E");
     public static readonly Color AccentCyan = Color.Parse("#2EC4FF");
 
-    /// <summary>Inter, brought by Avalonia.Fonts.Inter (WithInterFont).</summary>
-    public static readonly Typeface Ui = new("fonts:Inter#Inter");
-    public static readonly Typeface UiBold = new("fonts:Inter#Inter", FontStyle.Normal, FontWeight.Bold);
+    /// <summary>The application's default font (Inter, set by WithInterFont).</summary>
+    public static readonly Typeface Ui = new(FontFamily.Default);
+    public static readonly Typeface UiBold = new(FontFamily.Default, FontStyle.Normal, FontWeight.Bold);
     public static readonly Typeface Mono = new("Cascadia Code,Consolas,Menlo,monospace");
 }

@@ -65,7 +65,7 @@ internal static class Fmt
         WorkedStatus.NewDxcc => Lang.getText("Rows", "TipNew", "NEW - new DXCC entity: not in the Rig and Log logbook yet"),
         WorkedStatus.NewBand => Lang.getText("Rows", "TipBand", "BAND - entity worked, but not on this band"),
         WorkedStatus.NewMode => Lang.getText("Rows", "TipMode", "MODE - entity worked on this band, but not in this mode (CW / phone / data)"),
-        WorkedStatus.Worked => Lang.getText("Rows", "TipWkd", "WKD - this callsign is already in the logbook on this band"),
+        WorkedStatus.WorkedCall => Lang.getText("Rows", "TipWkd", "WKD - this callsign is already in the logbook on this band"),
         _ => ""
     };
 
@@ -78,7 +78,7 @@ internal static class Fmt
         WorkedStatus.NewDxcc => ("NEW", NewDxccBrush, Brushes.White),
         WorkedStatus.NewBand => ("BAND", NewBandBrush, Brushes.Black),
         WorkedStatus.NewMode => ("MODE", NewModeBrush, Brushes.Black),
-        WorkedStatus.Worked => ("WKD", WorkedBrush, new SolidColorBrush(Color.Parse("#AEB9C6"))),
+        WorkedStatus.WorkedCall => ("WKD", WorkedBrush, new SolidColorBrush(Color.Parse("#AEB9C6"))),
         _ => ("", TransparentBrush, TransparentBrush)
     };
 }
