@@ -15,11 +15,11 @@ public sealed partial class SettingsViewModel : ObservableObject
     private readonly AppSettings _s;
     private readonly List<string> _languageCodes;
 
-    public SettingsViewModel(AppSettings s, string rigNow, DalvoBexConfig? ral,
-                             Func<Task<DalvoBexConfig?>>? refreshRal = null,
+    public SettingsViewModel(AppSettings s, string rigNow, IReadOnlyList<string> ontLocalities,
                              RalConnection? connection = null,
                              string? ralDir = null,
-                             IReadOnlyList<string>? languageCodes = null)
+                             IReadOnlyList<string>? languageCodes = null,
+                             Func<Task<DalvoBexConfig?>>? refreshRal = null)
     {
         _s = s;
         _refreshRal = refreshRal;
@@ -81,8 +81,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         Nodes = [];
         foreach (var n in s.ClusterNodes)
             Nodes.Add(ClusterNodeVm.From(n));
-        // The configuration the main window already holds arrives like a refreshed one.
-        if (ral is not null) { _ral = ral; RalChanged(); }
+        // The first configuration comes from the main view model right after the window opens.
+        _ = RefreshFromDalvoBexAsync();
     }
 
     /// <summary>Ponownie wczytuje konfigurację Rig and Log i odœwierza polecenia radia.</summary>
