@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.VisualTree;

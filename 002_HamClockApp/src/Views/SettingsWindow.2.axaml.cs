@@ -10,7 +10,7 @@ namespace HamClock.App.Views;
 public partial class SettingsWindow : Window
 {
     // One server row: on/off, host:port, login and a remove button.
-    internal static readonly IDataTemplate ServerRowTemplate =
+    public static readonly IDataTemplate ServerRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildServerRow());
 
     /// <summary>
