@@ -19,7 +19,8 @@ namespace HamClock.Tests;
 public static class WindowTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HamClock.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HamClock.App.App>().UseSkia().WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 public class WindowTests
@@ -44,12 +45,12 @@ public class WindowTests
         Dispatcher.UIThread.RunJobs();
         // The first panel of each group is on screen.
         foreach (var name in new[] { "DePanel", "DxPanel", "VoacapPanel", "SunPanel", "ClusterPanel", "QsoPanel", "DxpedPanel" })
-            Assert.Same(win, win.FindControl<Control>(name)!.GetVisualRoot());
+            Assert.Same(win, TopLevel.GetTopLevel(win.FindControl<Control>(name)));
         win.Close();
         // Closing writes the layout: every panel is docked in a zone, none hidden.
         var ini = new IniFile(AppPaths.ConfigFile);
         var docked = new[] { "LEFT", "RIGHT", "BOTTOM" }
-            .SelectMany(z => ini.Read("DOCK_LANDSCAPE", z, "").Split('|', '+', StringSplitOptions.RemoveEmptyEntries))
+            .SelectMany(z => ini.Read("DOCK_LANDSCAPE", z, "").Split(['|', '+'], StringSplitOptions.RemoveEmptyEntries))
             .Select(g => g.Split(':')[0].TrimEnd('*'));
         Assert.Equal(Panels.Order(), docked.Order());
         Assert.Equal("", ini.Read("DOCK_LANDSCAPE", "HIDDEN", "?"));
