@@ -57,6 +57,33 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public void DraggingTheBarsResizesColumnAndGroupAndTheLayoutKeepsThem()
+    {
+        var win = new MainWindow { DataContext = NewViewModel(), Width = 1400, Height = 900 };
+        win.Show();
+        win.ApplyPresetForTest("standard");
+        Dispatcher.UIThread.RunJobs();
+        var bars = win.GetVisualDescendants().OfType<Control>().Where(c => c.GetType().Name == "DockSplitter").ToList();
+        // The bar right of the left column, then the bar under DE (the first group of that column).
+        Drag(win, bars.First(b => b.Bounds.Width is > 0 and < 10), new Vector(80, 0));
+        Drag(win, bars.First(b => b.Bounds.Height is > 0 and < 10 && b.Bounds.Width < 500), new Vector(0, 60));
+        win.Close();
+        var ini = new IniFile(AppPaths.ConfigFile);
+        Assert.Equal("390", ini.Read("DOCK_LANDSCAPE", "LEFT_W", ""));
+        Assert.StartsWith("DE:1.", ini.Read("DOCK_LANDSCAPE", "LEFT", ""));
+    }
+
+    static void Drag(Window win, Control bar, Vector by)
+    {
+        var at = bar.TranslatePoint(new Point(bar.Bounds.Width / 2, bar.Bounds.Height / 2), win)!.Value;
+        win.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        win.MouseMove(at + by);
+        win.MouseUp(at + by, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        win.UpdateLayout();
+    }
+
+    [AvaloniaFact]
     public void SettingsDialogSavesTheCallSign()
     {
         var dlg = new SettingsWindow { DataContext = new SettingsViewModel(new AppSettings(), "", []) };
