@@ -13,8 +13,8 @@ namespace HamClock.App.Views
         private partial class MainWindowBuilders
         {
             /// <summary>
-            /// Builds the bottom status strip. Every binding resolves against the data context
-            /// inherited from the window, so this must be placed inside it.
+            /// Builds one row of the WSJT-X decode list. Every binding resolves against the row's
+            /// DecodeRow data context.
             /// </summary>
             public static object Build_8(IServiceProvider serviceProvider)
             {
