@@ -38,7 +38,9 @@ public partial class MainWindow : Window
         var names = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Spacing = 6
+            Spacing = 6,
+            // A long park name is cut at the frequency column instead of running under it.
+            ClipToBounds = true
         };
         Grid.SetColumn(names, 1);
 
