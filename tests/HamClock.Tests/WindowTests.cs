@@ -19,7 +19,8 @@ namespace HamClock.Tests;
 public static class WindowTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HamClock.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HamClock.App.App>().UseSkia().WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 public class WindowTests
@@ -44,15 +45,42 @@ public class WindowTests
         Dispatcher.UIThread.RunJobs();
         // The first panel of each group is on screen.
         foreach (var name in new[] { "DePanel", "DxPanel", "VoacapPanel", "SunPanel", "ClusterPanel", "QsoPanel", "DxpedPanel" })
-            Assert.Same(win, win.FindControl<Control>(name)!.GetVisualRoot());
+            Assert.Same(win, TopLevel.GetTopLevel(win.FindControl<Control>(name)));
         win.Close();
         // Closing writes the layout: every panel is docked in a zone, none hidden.
         var ini = new IniFile(AppPaths.ConfigFile);
         var docked = new[] { "LEFT", "RIGHT", "BOTTOM" }
-            .SelectMany(z => ini.Read("DOCK_LANDSCAPE", z, "").Split('|', '+', StringSplitOptions.RemoveEmptyEntries))
+            .SelectMany(z => ini.Read("DOCK_LANDSCAPE", z, "").Split(['|', '+'], StringSplitOptions.RemoveEmptyEntries))
             .Select(g => g.Split(':')[0].TrimEnd('*'));
         Assert.Equal(Panels.Order(), docked.Order());
         Assert.Equal("", ini.Read("DOCK_LANDSCAPE", "HIDDEN", "?"));
+    }
+
+    [AvaloniaFact]
+    public void DraggingTheBarsResizesColumnAndGroupAndTheLayoutKeepsThem()
+    {
+        var win = new MainWindow { DataContext = NewViewModel(), Width = 1400, Height = 900 };
+        win.Show();
+        win.ApplyPresetForTest("standard");
+        Dispatcher.UIThread.RunJobs();
+        var bars = win.GetVisualDescendants().OfType<Control>().Where(c => c.GetType().Name == "DockSplitter").ToList();
+        // The bar right of the left column, then the bar under DE (the first group of that column).
+        Drag(win, bars.First(b => b.Bounds.Width is > 0 and < 10), new Vector(80, 0));
+        Drag(win, bars.First(b => b.Bounds.Height is > 0 and < 10 && b.Bounds.Width < 500), new Vector(0, 60));
+        win.Close();
+        var ini = new IniFile(AppPaths.ConfigFile);
+        Assert.Equal("390", ini.Read("DOCK_LANDSCAPE", "LEFT_W", ""));
+        Assert.StartsWith("DE:1.", ini.Read("DOCK_LANDSCAPE", "LEFT", ""));
+    }
+
+    static void Drag(Window win, Control bar, Vector by)
+    {
+        var at = bar.TranslatePoint(new Point(bar.Bounds.Width / 2, bar.Bounds.Height / 2), win)!.Value;
+        win.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        win.MouseMove(at + by);
+        win.MouseUp(at + by, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        win.UpdateLayout();
     }
 
     [AvaloniaFact]
