@@ -55,6 +55,7 @@ internal sealed class SpaceDrawOperation : ICustomDrawOperation
         if (lease is null) return;
         using var l = lease.Lease();
         var canvas = l.SkCanvas;
+        GlobeGpu.Gpu = l.GrContext is not null;
 
         // Kosmos: pionowy gradient tła, gwiazdy, nimb wokół kuli.
         var rect = new SKRect(0, 0, (float)Bounds.Width, (float)Bounds.Height);
@@ -204,4 +205,74 @@ internal sealed class GlobeDrawOperation : ICustomDrawOperation
 
     private readonly GlobeGpuFrame _f;
     private readonly Color _rimColor;
+}
+
+/// <summary>Shader kuli w SkSL (te same wzory co ścieżka procesorowa GlobeTextureView:
+/// rzut ortograficzny, tekstura Merkatora, cieniowanie, noc, krawędź atmosfery, pokrycie brzegu).
+/// <see cref="Gpu"/> ustawia każde rysowanie tła: czy wątek renderowania ma kontekst GPU.</summary>
+internal static class GlobeGpu
+{
+    private static readonly Lazy<SKRuntimeEffect?> Lazy = new(() =>
+    {
+        var e = SKRuntimeEffect.CreateShader(Sksl, out var errors);
+        if (e is null) Log.Add("Glob: shader SkSL - " + errors);
+        return e;
+    });
+
+    public static SKRuntimeEffect? Effect => Lazy.Value;
+
+    public static volatile bool Gpu;
+
+    private const string Sksl = """
+        uniform shader tex;
+        uniform float2 center;
+        uniform float radius;
+        uniform float px;
+        uniform float sinLat0;
+        uniform float cosLat0;
+        uniform float lon0;
+        uniform float texSize;
+        uniform float3 sun;
+        uniform float night;
+        uniform float nightMax;
+        uniform float rimA1;
+        uniform float rimA2;
+
+        half4 main(float2 p) {
+            float2 q = (p - center) / radius;
+            q.y = -q.y;
+            float d = length(q);
+            float cov = clamp((1.0 - d) * radius / px + 0.5, 0.0, 1.0);
+            if (cov <= 0.0) return half4(0.0);
+            float2 u = d > 1.0 ? q / d : q;
+            float dx = sqrt(max(0.0, 1.0 - dot(u, u)));
+            float3 g = float3(-sinLat0 * u.y + cosLat0 * dx, u.x, cosLat0 * u.y + sinLat0 * dx);
+            float s = clamp(g.z, -0.99999, 0.99999);
+            float merc = clamp(0.5 * log((1.0 + s) / (1.0 - s)), -3.14159265, 3.14159265);
+            float lon = atan(g.y, g.x) + lon0;
+            float2 uv = float2(fract(lon / 6.28318531 + 0.5) * texSize, (3.14159265 - merc) / 6.28318531 * texSize);
+            float3 c = float3(tex.eval(uv).rgb);
+            c *= 1.04 - 0.14 * min(1.0, length(q - float2(-0.28, 0.4)) / 1.6);
+            if (night > 0.5) {
+                float cl = cos(lon0);
+                float sl = sin(lon0);
+                float3 sv = float3(sun.x * cl + sun.y * sl, -sun.x * sl + sun.y * cl, sun.z);
+                float t = clamp(-asin(clamp(dot(g, sv), -1.0, 1.0)) * 57.2957795 / 12.0, 0.0, 1.0);
+                c = mix(c, float3(0.0, 4.0, 14.0) / 255.0, nightMax * t * t * (3.0 - 2.0 * t));
+            }
+            float rim = d <= 0.62 ? 0.0 : d <= 0.97 ? (d - 0.62) / 0.35 * rimA1 : rimA1 + (rimA2 - rimA1) * min(1.0, (d - 0.97) / 0.03);
+            c = mix(c, float3(2.0, 6.0, 14.0) / 255.0, rim);
+            return half4(half3(c * cov), half(cov));
+        }
+        """;
+}
+
+/// <summary>Tekstura kuli (<see cref="GlobeTexture"/>) jako obraz Skia; na GPU przesyłana raz na kontekst.</summary>
+internal sealed class GlobeGpuTexture(GlobeTexture tex)
+{
+    private readonly GpuImage _image = new(SKImage.FromPixelCopy(
+        new SKImageInfo(tex.Size, tex.Size, SKColorType.Bgra8888, SKAlphaType.Premul),
+        System.Runtime.InteropServices.MemoryMarshal.AsBytes(tex.Px.AsSpan()), tex.Size * 4));
+
+    public SKImage ImageFor(GRContext? ctx) => _image.For(ctx);
 }
