@@ -40,11 +40,11 @@ public sealed class AzimuthalMapView : WorldMapBase
         var (lat0, lon0) = De;
         var d = (p - C) / (R / Math.PI);
         double x = d.X, y = -d.Y, rho = Math.Sqrt(x * x + y * y);
-        double f0 = lat0 * Deg;
         if (rho < 1e-12) { (lat, lon) = (lat0, lon0); return true; }
-        double sc = Math.Sin(rho), cc = Math.Cos(rho);
-        lat = Math.Asin(Math.Clamp(cc * Math.Sin(f0) + y * sc * Math.Cos(f0) / rho, -1, 1)) / Deg;
-        lon = lon0 + Math.Atan2(x * sc, rho * Math.Cos(f0) * cc - y * Math.Sin(f0) * sc) / Deg;
+        var (sf0, cf0) = Math.SinCos(lat0 * Deg);
+        var (sc, cc) = Math.SinCos(rho);
+        lat = Math.Asin(Math.Clamp(cc * sf0 + y * sc * cf0 / rho, -1, 1)) / Deg;
+        lon = lon0 + Math.Atan2(x * sc, rho * cf0 * cc - y * sf0 * sc) / Deg;
         lon -= 360 * Math.Floor((lon + 180) / 360);
         return rho <= Math.PI;
     }
