@@ -81,12 +81,12 @@ public sealed class GlobeMapView : WorldMapBase
     protected override void ResetPan()
     {
         _moved = false;
-        OnVmChanged(null);
+        OnVmChanged(nameof(MainViewModel.Home));
     }
 
     protected override void OnVmChanged(string? name)
     {
-        if (name is null or nameof(MainViewModel.Home) && !_moved && Vm?.Home is { } h) (_lat0, _lon0) = (h.Lat, h.Lon);
+        if (name is null or nameof(MainViewModel.Home) && !_moved) (_lat0, _lon0) = Vm?.Home is { } h ? (h.Lat, h.Lon) : (0, 0);
         if (name is null or nameof(MainViewModel.GlobeRotate))
         {
             _spin?.Dispose();
