@@ -11,6 +11,7 @@ using HamClock.Core.Infrastructure;
 
 namespace HamClock.Tests;
 
+[Collection("Offline")]
 public class MapViewTests
 {
     /// <summary>A 720×360 window: the flat map shows 2 px per degree, (0, 0) in the middle.</summary>

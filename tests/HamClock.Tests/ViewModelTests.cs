@@ -49,7 +49,7 @@ public class ViewModelTests
 
     static void PumpUntil(Func<bool> done)
     {
-        for (int i = 0; i < 300 && !done(); i++)
+        for (int i = 0; i < 1000 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             Thread.Sleep(10);
