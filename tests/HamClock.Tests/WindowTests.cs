@@ -23,6 +23,7 @@ public static class WindowTestApp
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
+[Collection("Offline")]
 public class WindowTests
 {
     static readonly string[] Panels =
