@@ -19,8 +19,8 @@ namespace HamClock.Tests;
 public static class WindowTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HamClock.App.App>().UseSkia().WithInterFont()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<HamClock.App.App>().WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
 [Collection("Offline")]
