@@ -50,4 +50,22 @@ public class DataTests
         Assert.Equal(("Poland", 3.0), (pl.Name, pl.MinZoom));
         Assert.True(MapLabels.All.Zip(MapLabels.All.Skip(1)).All(p => p.First.MinZoom <= p.Second.MinZoom));
     }
+
+    [Fact]
+    public void ZonesLoadFromGzipAndFindThePointsZone()
+    {
+        // CQ 15 as a 10x10 degree square at 50..60N 10..20E, deltas in 0.01 degree units
+        const string json = """
+            {"format":"HamClock-zones","version":1,"zones":[
+             {"kind":"CQ","number":15,"name":"Europe","rings":[[1000,5000,1000,0,0,1000,-1000,0]],"label":[1500,5500]}]}
+            """;
+        using var packed = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionLevel.Fastest, true))
+            gz.Write(System.Text.Encoding.UTF8.GetBytes(json));
+        var zones = Zones.Load(packed.ToArray());
+        Assert.Equal(15, zones.Find(HamZoneKind.Cq, 55, 15)?.Number);
+        Assert.Null(zones.Find(HamZoneKind.Cq, 45, 15));
+        Assert.Equal(4 * 10, zones.Get(HamZoneKind.Cq, 15)!.Rings[0].Length / 2);   // 10-degree edges split into 1-degree steps
+        Assert.Throws<InvalidDataException>(() => Zones.Load("{\"format\":\"other\"}"u8.ToArray()));
+    }
 }
