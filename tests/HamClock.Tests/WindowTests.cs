@@ -96,6 +96,15 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public void SettingsDialogOpensWithTheLinksOwnStatus()
+    {
+        var link = new SettingsViewModel.RalConnection((_, _, _) => { }, () => { },
+            () => "Rig and Log: 127.0.0.1:52250: connected", () => true);
+        var svm = new SettingsViewModel(new AppSettings(), "", [], link);
+        Assert.Equal(("Rig and Log: 127.0.0.1:52250: connected", true), (svm.RalTcpStatus, svm.RalConnecting));
+    }
+
+    [AvaloniaFact]
     public void SatelliteWindowOpensForATrackedSatellite()
     {
         File.WriteAllText(Path.Combine(PropagationNet.CacheDir, "amateur.tle"),

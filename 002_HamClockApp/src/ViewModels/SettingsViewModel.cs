@@ -42,6 +42,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         // A stored port of 0 or less falls back to 52250, the same default Connect uses.
         _ralTcpPort = s.DalvoBexTcpPort > 0 ? s.DalvoBexTcpPort : 52250;
         _ralTcpStatus = Lang.getText("DalvoBex", "TcpIdle", "not connected");
+        // A given connection replaces that text with its own state as the dialog opens.
+        RefreshConnection();
         WatchLogbook = s.WatchLogbook;
         RigHost = s.RigHost;
         RigPort = s.RigPort;
