@@ -12,7 +12,8 @@
 // GET http(s)://host/path?query is answered from <data>/host/path@query, where each query
 // character other than A-Z a-z 0-9 . _ = , - becomes '_', else from <data>/host/path; a path
 // ending in '/' adds "index"; a file.br is served unpacked (the OVATION grid is large); nothing
-// found gives 404. In text files {{NOW}}, {{NOW-15m}}, {{NOW+2d|MMM d}} become the current UTC
+// found gives 404. Open-Meteo's forecast is not a file: it is worked out from the query's latitude
+// and longitude (see Forecast). In text files {{NOW}}, {{NOW-15m}}, {{NOW+2d|MMM d}} become the current UTC
 // time (offset units s m h d M; after '|' a .NET date format or "unix" for Unix seconds; default
 // yyyy-MM-ddTHH:mm:ssZ), so spots and feeds stay fresh.
 using System.Globalization;
@@ -77,6 +78,8 @@ async Task ServeAsync(TcpClient client)
 
 (int, string, byte[]) Lookup(Uri u)
 {
+    if (u.Host == "api.open-meteo.com" && u.AbsolutePath == "/v1/forecast")
+        return (200, "application/json", Encoding.UTF8.GetBytes(Forecast(u.Query)));
     string rel = Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/');
     if (rel.Length == 0 || rel.EndsWith('/')) rel += "index";
     string file = Path.Combine(data, u.Host, rel);
@@ -106,6 +109,37 @@ async Task ServeAsync(TcpClient client)
         return (200, type, b);
     }
     return (404, "text/plain", Encoding.UTF8.GetBytes($"no {Path.GetRelativePath(data, file)} in the stub's data\n"));
+}
+
+// The current weather at the query's point: the time zone in 15° steps of longitude (Etc/GMT-9
+// for 135°E), is_day from the sun's height there now, the temperature from the latitude, the
+// season and the sun, and cloud, rain, wind and pressure from a wave over the position and the day.
+static string Forecast(string query)
+{
+    var q = System.Web.HttpUtility.ParseQueryString(query);
+    double lat = double.Parse(q["latitude"] ?? "0", CultureInfo.InvariantCulture);
+    double lon = double.Parse(q["longitude"] ?? "0", CultureInfo.InvariantCulture);
+    DateTime now = DateTime.UtcNow;
+    int zone = (int)Math.Round(lon / 15), day = now.DayOfYear;
+    double rad = Math.PI / 180;
+    double decl = -23.44 * Math.Cos(2 * Math.PI * (day + 10) / 365);
+    double hourAngle = 15 * (now.TimeOfDay.TotalHours - 12) + lon;
+    double sunHeight = Math.Sin(lat * rad) * Math.Sin(decl * rad) + Math.Cos(lat * rad) * Math.Cos(decl * rad) * Math.Cos(hourAngle * rad);
+    // +1 in the hemisphere's summer, -1 in its winter; wet runs from -1 (clear) to +1 (rain).
+    double season = Math.Sign(lat) * Math.Cos(2 * Math.PI * (day - 196) / 365);
+    double wet = (Math.Sin((lat * 3 + day * 40) * rad) + Math.Cos((lon * 2 + day * 25) * rad)) / 2;
+    double temp = 28 - 0.45 * Math.Abs(lat) + 0.2 * Math.Abs(lat) * season + 3 * sunHeight;
+    int code = wet switch
+    {
+        < -0.5 => 0, < -0.2 => 1, < 0.1 => 2, < 0.4 => 3,
+        < 0.7 => temp < 0 ? 71 : 61,
+        _ => temp < 0 ? 73 : temp > 20 ? 95 : 63,
+    };
+    string gmt = zone == 0 ? "" : zone.ToString("+0;-0", CultureInfo.InvariantCulture);
+    string etc = zone == 0 ? "" : (-zone).ToString("+0;-0", CultureInfo.InvariantCulture);
+    DateTime local = now.AddHours(zone);
+    return string.Create(CultureInfo.InvariantCulture,
+        $$"""{"latitude":{{lat:0.###}},"longitude":{{lon:0.###}},"utc_offset_seconds":{{zone * 3600}},"timezone":"Etc/GMT{{etc}}","timezone_abbreviation":"GMT{{gmt}}","current":{"time":"{{local.AddMinutes(-local.Minute % 15):yyyy-MM-dd'T'HH:mm}}","interval":900,"temperature_2m":{{temp:0.0}},"relative_humidity_2m":{{65 + 30 * wet:0}},"weather_code":{{code}},"wind_speed_10m":{{10 + 0.25 * Math.Abs(lat) + 8 * wet:0.0}},"wind_direction_10m":{{((Math.Abs(lat) < 30 ? 80 : 250) + 40 * wet + 360) % 360:0}},"pressure_msl":{{1013 - 15 * wet:0.0}},"is_day":{{(sunHeight > 0 ? 1 : 0)}} } }""");
 }
 
 static string Now(Match m)
