@@ -138,8 +138,23 @@ static string Forecast(string query)
     string gmt = zone == 0 ? "" : zone.ToString("+0;-0", CultureInfo.InvariantCulture);
     string etc = zone == 0 ? "" : (-zone).ToString("+0;-0", CultureInfo.InvariantCulture);
     DateTime local = now.AddHours(zone);
-    return string.Create(CultureInfo.InvariantCulture,
-        $$"""{"latitude":{{lat:0.###}},"longitude":{{lon:0.###}},"utc_offset_seconds":{{zone * 3600}},"timezone":"Etc/GMT{{etc}}","timezone_abbreviation":"GMT{{gmt}}","current":{"time":"{{local.AddMinutes(-local.Minute % 15):yyyy-MM-dd'T'HH:mm}}","interval":900,"temperature_2m":{{temp:0.0}},"relative_humidity_2m":{{65 + 30 * wet:0}},"weather_code":{{code}},"wind_speed_10m":{{10 + 0.25 * Math.Abs(lat) + 8 * wet:0.0}},"wind_direction_10m":{{((Math.Abs(lat) < 30 ? 80 : 250) + 40 * wet + 360) % 360:0}},"pressure_msl":{{1013 - 15 * wet:0.0}},"is_day":{{(sunHeight > 0 ? 1 : 0)}} } }""");
+    return System.Text.Json.JsonSerializer.Serialize(new
+    {
+        latitude = lat, longitude = lon, utc_offset_seconds = zone * 3600,
+        timezone = "Etc/GMT" + etc, timezone_abbreviation = "GMT" + gmt,
+        current = new
+        {
+            time = local.AddMinutes(-local.Minute % 15).ToString("yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture),
+            interval = 900,
+            temperature_2m = Math.Round(temp, 1),
+            relative_humidity_2m = (int)(65 + 30 * wet),
+            weather_code = code,
+            wind_speed_10m = Math.Round(10 + 0.25 * Math.Abs(lat) + 8 * wet, 1),
+            wind_direction_10m = (int)((Math.Abs(lat) < 30 ? 80 : 250) + 40 * wet + 360) % 360,
+            pressure_msl = Math.Round(1013 - 15 * wet, 1),
+            is_day = sunHeight > 0 ? 1 : 0,
+        },
+    });
 }
 
 static string Now(Match m)
