@@ -64,6 +64,12 @@ public class CoreJobTests
         var back = Adif.ToQso(rec, out var extra);
         Assert.Equal((q.Id, "K1ABC", q.TimeUtc, q.FrequencyHz, "FT4"), (back.Id, back.Call, back.TimeUtc, back.FrequencyHz, back.Mode));
         Assert.Equal("IC-7300", extra["MY_RIG"]);
+        // An imported BAND without FREQ and a DIGITALVOICE submode outside the mode table are written back.
+        var bare = Adif.ToQso(Assert.Single(Adif.Parse(Adif.Header()
+            + "<CALL:5>K1ABC <QSO_DATE:8>20260510 <TIME_ON:4>1234 <BAND:3>40m <MODE:12>DIGITALVOICE <SUBMODE:6>FREEDV <EOR>")), out var kept);
+        string again = Adif.Record(bare, kept);
+        Assert.Contains("<BAND:3>40m", again);
+        Assert.Contains("<MODE:12>DIGITALVOICE", again);
         Assert.Empty(Adif.Parse("free text without a header end"));
     }
 

@@ -67,8 +67,8 @@ public static class Adif
             "SSB" =>
                 (s == "USB" || s == "LSB") ? s : (freqHz >= 10_000_000 ? "USB" : "LSB"),
             "USB" or "LSB" => m,
-            "DIGITALVOICE" => s == "DSTAR" || s.Length == 0 ? "DV" : s,
-            "MFSK" or "PSK" when s.Length > 0 => s,
+            "DIGITALVOICE" => s == "DSTAR" || s.Length == 0 ? "DV" : m,
+            "MFSK" or "PSK" when s.Length > 0 && MapMode(s).Mode == m => s,
             _ => m,
         };
     }
@@ -113,9 +113,9 @@ public static class Adif
         F("CALL", q.Call.ToUpperInvariant());
         F("QSO_DATE", t.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
         F("TIME_ON", t.ToString("HHmmss", CultureInfo.InvariantCulture));
-        F("BAND", BandFor(q.FrequencyHz));
-        // FREQ is left out when the frequency is unknown, and BAND is then empty, so it is also
-        // left out.
+        F("BAND", q.FrequencyHz > 0 ? BandFor(q.FrequencyHz) : extra?.GetValueOrDefault("BAND"));
+        // FREQ is left out when the frequency is unknown; BAND then comes from an imported BAND
+        // kept in extra, if any.
         if (q.FrequencyHz > 0) F("FREQ", FreqMhz(q.FrequencyHz));
         F("MODE", mode);
         F("SUBMODE", sub);
@@ -344,7 +344,9 @@ public static class Adif
 
         extra = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in r)
-            if (!GeneratedFields.Contains(kv.Key)) extra[kv.Key] = kv.Value;
+            if (!GeneratedFields.Contains(kv.Key)
+                || (q.FrequencyHz <= 0 && kv.Key.Equals("BAND", StringComparison.OrdinalIgnoreCase)))
+                extra[kv.Key] = kv.Value;
         return q;
 
         // Blank values count as absent, and values are trimmed.
@@ -382,8 +384,8 @@ public static class Adif
     };
 
     /// <summary>
-    /// These are the fields Record writes itself. They are kept out of extras in both directions,
-    /// so an import and export does not duplicate them.
+    /// These are the fields Record writes itself. They are kept out of extras in both directions
+    /// (except an imported BAND with no frequency), so an import and export does not duplicate them.
     /// </summary>
     internal static readonly HashSet<string> GeneratedFields = new(StringComparer.OrdinalIgnoreCase)
     {
