@@ -14,7 +14,9 @@ public enum WsjtxMessageType
     Decode = 2,
     Clear = 3,
     Reply = 4,
-    Replay = 6,
+    QsoLogged = 5,
+    Close = 6,
+    Replay = 7,
     HaltTx = 8,
     FreeText = 9,
     WsprDecode = 10,
@@ -30,7 +32,7 @@ public enum WsjtxMessageType
 public enum WsjtxReplyModifiers : byte
 {
     None = 0,
-    ShiftClick = 0x01,
-    CtrlClick = 0x02,
-    AltClick = 0x04,
+    ShiftClick = 0x02,
+    CtrlClick = 0x04,
+    AltClick = 0x08,
 }
