@@ -121,6 +121,7 @@ public static partial class WsjtxProtocol
             {
                 int i = tokens[0] == "CQ" ? 1 : 0;
                 d.CqType = tokens[0] == "CQ" ? (tokens.Length > 1 && tokens[1].Length <= 4 && !tokens[1].Any(char.IsDigit) ? "CQ " + tokens[1] : "CQ") : tokens[0];
+                if (d.CqType != tokens[0]) i = 2;
                 if (i < tokens.Length) { d.DxCall = tokens[i]; if (tokens.Length > i + 1 && IsGrid(tokens[i + 1])) d.Grid = tokens[i + 1]; }
             }
             else
