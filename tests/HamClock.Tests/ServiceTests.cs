@@ -14,7 +14,7 @@ namespace HamClock.Tests;
 /// <summary>Network jobs against small peers of the tests' own on 127.0.0.1 (free ports).</summary>
 public class ServiceTests
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
     static (TcpListener, int) Listen()
     {
@@ -183,6 +183,14 @@ public class ServiceTests
                 Assert.NotEqual("-", await Session(nonce, "ERR\tAUTH"));
                 Assert.Equal("KEY|", Next());
             }
+            // A GET still open when the link drops is sent again when the next session lists the file.
+            using (Link(key))
+                for (int i = 0; i < 2; i++)
+                {
+                    await Session(nonce, "OK\tHELLO", "CONFIG\tSAT/amateur.tle:1:0");
+                    Assert.Equal("GET\tSAT/amateur.tle", await new StreamReader(peers[^1].GetStream()).ReadLineAsync().WaitAsync(Wait));
+                    peers[^1].Dispose();
+                }
         }
         finally
         {

@@ -311,6 +311,7 @@ public sealed class DalvoBexTcpLink : IDisposable
         // Every successful handshake resets the first-config state, so the first CONFIG list after
         // a reconnect raises CONFIG again.
         _firstConfig = true;
+        _pending.Clear();
         _lastSent = _lastReceived = DateTime.UtcNow;
         SetStatus(Lang.formatText("DalvoBex", "TcpConnected", "connected (Rig and Log {0})", serverVersion), true);
 
