@@ -29,6 +29,7 @@ public sealed class OmniRigClient : IRigLink, IAsyncDisposable
 
     private readonly int _rigNo;
     private Thread? _thread;
+    private Thread? _previous;                     // wątek zatrzymany ostatnio - nowy czeka na jego koniec
     private volatile bool _stop;
     private object? _omni, _rig;
     private volatile bool _connected, _notInstalled;
@@ -58,7 +59,8 @@ public sealed class OmniRigClient : IRigLink, IAsyncDisposable
     {
         if (_thread is not null) return Task.CompletedTask;
         _stop = false;
-        _thread = new Thread(ThreadMain) { IsBackground = true, Name = "OmniRig" };
+        var prev = _previous;
+        _thread = new Thread(() => { prev?.Join(); ThreadMain(); }) { IsBackground = true, Name = "OmniRig" };
         // OmniRig is created and called only on this STA thread, so COM calls need no marshalling
         // to another apartment.
         _thread.SetApartmentState(ApartmentState.STA);
@@ -72,6 +74,7 @@ public sealed class OmniRigClient : IRigLink, IAsyncDisposable
         _wake.Set();
         var t = _thread;
         _thread = null;
+        if (t is not null) _previous = t;
         // Join waits at most 2 s; a COM call blocked longer leaves the background thread running,
         // and it exits on its own once _stop is seen.
         return t is null ? Task.CompletedTask : Task.Run(() => t.Join(2000));
@@ -84,7 +87,7 @@ public sealed class OmniRigClient : IRigLink, IAsyncDisposable
     private void ThreadMain()
     {
         int failures = 0;
-        while (!_stop)
+        while (!_stop && Volatile.Read(ref _thread) == Thread.CurrentThread)
         {
             if (_rig is null && !Connect())
             {
