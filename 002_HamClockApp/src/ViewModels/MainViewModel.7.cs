@@ -33,6 +33,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Each call takes a new sequence number. The checks after the await compare against it so
         // that only the latest request publishes results.
         var seq = ++_voacapSeq;
+        VoacapBusy = false;
         var home = Home;                          // Settings / geolocation
         if (home == null)
         {
