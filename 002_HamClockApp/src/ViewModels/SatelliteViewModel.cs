@@ -19,8 +19,8 @@ public sealed record PassRow(string Text, bool Now)
 
 /// <summary>
 /// Backs the Satellites board and window: the satellite list, the transponder band plan, azimuth/elevation
-/// right now and the pass list. Position every second against the live clock; pass prediction only on
-/// changing satellite.
+/// right now and the pass list. Position every second against the live clock; pass prediction on
+/// changing satellite and again once the first pass found is over or the searched span runs out.
 /// </summary>
 public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
 {
@@ -45,6 +45,7 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
 
     private List<SatPass> _passes = [];
     private DateTime _trackFor;
+    private DateTime _researchAt;
 
     public SatelliteViewModel(IReadOnlyList<Satellite> satellites, Observer? observer, int selectedNorad,
         int dalvoBexSat)
@@ -95,28 +96,37 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
             value.Tle.InclinationDeg.ToString("0.0", Fmt.Ic),
             value.LotwName.Length > 0 ? value.LotwName : "-");
 
-        if (_observer != null)
-        {
-            // Each selection bumps the sequence before starting its search; the captured value
-            // ties the result to this selection.
-            var seq = ++_passSeq;
-            var obs = _observer;
-            var model = value.Model;
-            // The search starts 20 minutes back so a pass already under way is still found, and
-            // runs 24.3 hours so a full day ahead stays covered after that offset.
-            Task.Run(() => SatPasses.Find(model, obs, DateTime.UtcNow.AddMinutes(-20), TimeSpan.FromHours(24.3)))
-                .ContinueWith(t => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    // Only the newest search may land: a slower result for a satellite already
-                    // left behind is dropped by the sequence check, and a faulted search leaves
-                    // the list empty.
-                    if (seq != _passSeq || t.IsFaulted) return;
-                    // Keep the pass in progress in the list.
-                    _passes = t.Result.Where(p => p.Los > DateTime.UtcNow).ToList();
-                    Update();
-                }));
-        }
+        if (_observer != null) FindPasses(value);
         Update();
+    }
+
+    /// <summary>Starts a pass search for the satellite; the result lands on the UI thread.</summary>
+    private void FindPasses(Satellite value)
+    {
+        // Each search bumps the sequence before starting; the captured value ties the result to
+        // this search.
+        var seq = ++_passSeq;
+        var obs = _observer!;
+        var model = value.Model;
+        // The search starts 20 minutes back so a pass already under way is still found, and
+        // runs 24.3 hours so a full day ahead stays covered after that offset.
+        var from = DateTime.UtcNow.AddMinutes(-20);
+        var span = TimeSpan.FromHours(24.3);
+        _researchAt = DateTime.MaxValue;
+        Task.Run(() => SatPasses.Find(model, obs, from, span))
+            .ContinueWith(t => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                // Only the newest search may land: a slower result for a satellite already
+                // left behind is dropped by the sequence check, and a faulted search leaves
+                // the list empty.
+                if (seq != _passSeq) return;
+                _researchAt = from + span;
+                if (t.IsFaulted) return;
+                // Keep the pass in progress in the list.
+                _passes = t.Result.Where(p => p.Los > DateTime.UtcNow).ToList();
+                if (_passes.Count > 0) _researchAt = _passes[0].Los;
+                Update();
+            }));
     }
 
     private void Update()
@@ -124,6 +134,7 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
         var sat = Selected;
         if (sat is null) return;
         var now = DateTime.UtcNow;
+        if (_observer != null && now >= _researchAt) FindPasses(sat);
         // Without an observer the look is a default value whose Ok is false, so every
         // position-dependent part below falls back to its plain form.
         var look = _observer is { } obs ? SatGeo.Look(sat.Model, obs, now) : default;
