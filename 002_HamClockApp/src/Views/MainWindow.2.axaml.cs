@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         /// Every binding is resolved by name against the row's DataContext, so a misspelt path
         /// fails at run time rather than at build.
         /// </summary>
-        public static object BuildContent2(IServiceProvider serviceProvider)
+        public static object BuildClusterRow(IServiceProvider serviceProvider)
         {
             // Time (38), frequency (62) and age (44) have fixed widths, the mode column sizes to
             // its text, and the middle takes the rest. For example, at 400 px wide with a 30 px

@@ -8,10 +8,10 @@ namespace HamClock.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one list row whose text and colour come from bindings on the row's data context: name
-    /// and detail on the left, status and info on the right.
+    /// Builds one satellite list row whose text and colour come from bindings on the row's data
+    /// context: name and modes on the left, state and detail on the right.
     /// </summary>
-    private static Control BuildSourceRow()
+    private static Control BuildSatRow()
     {
         // The left column holds 110 units, so long names and details are cut with an ellipsis
         // rather than widening the row.
