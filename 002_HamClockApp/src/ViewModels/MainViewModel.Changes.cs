@@ -8,7 +8,7 @@ using HamClock.Core.Propagation;
 
 namespace HamClock.App.ViewModels;
 
-/// <summary>Owns the clocks and drives the Phase 1 data fetches.</summary>
+/// <summary>Owns the clocks and drives the data fetches.</summary>
 public sealed partial class MainViewModel : ObservableObject
 {
     partial void OnMyCallChanged(string value) => OnPropertyChanged(nameof(HasMyCall));
