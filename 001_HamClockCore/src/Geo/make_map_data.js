@@ -2,7 +2,7 @@
 // outlines of the npm package world-atlas and the country file cty.csv (Debian: hamradio-files).
 //   npm install --prefix /tmp/wa world-atlas topojson-client i18n-iso-countries
 //   NODE_PATH=/tmp/wa/node_modules node make_map_data.js [/usr/share/hamradio-files/cty.csv]
-// world.mapv is read by MapData.Load (MapData.2.cs): "MAPV", uint16 version 1, then sections of
+// world.mapv is read by MapData.Load (MapData.cs): "MAPV", uint16 version 1, then sections of
 // tag (MapLayerKind), LOD, int32 count, int32 length; each feature has minZoom (byte, 0.1),
 // minLon, minLat, maxLon, maxLat (int16, 0.01°), a varint length, a varint ring count and per
 // ring a varint point count and zigzag varint deltas of lon/lat in 0.0001°.
