@@ -30,12 +30,11 @@ public static class DalvoBexLogbook
             // parse.
             if (call.Length < 3 || !TryTime(c[0], out var t)) continue;
 
-            var mode = c[13].Trim().ToLowerInvariant();
-            var rst  = c[14].Trim().ToUpperInvariant();
+            var band = c[13].Trim().ToLowerInvariant();
+            var mode = c[14].Trim().ToUpperInvariant();
             long qrg = ParseKhz(c[12]);
-            // Example: an empty mode with 14074000 in qrg takes the band name of that frequency in
-            // place of a mode.
-            if (mode.Length == 0 && qrg > 0) mode = Bands.NameOf(qrg);   // no mode given: name it from the band
+            // Example: an empty band with 14074000 in qrg takes the band name of that frequency.
+            if (band.Length == 0 && qrg > 0) band = Bands.NameOf(qrg);   // no band given: name it from the frequency
 
             // A positive entity number in column 49 wins; otherwise the number comes from the
             // callsign lookup.
@@ -52,7 +51,7 @@ public static class DalvoBexLogbook
                 char q = c[24][2];                           // Letter 3: C/Y = confirmed
                 confirmed = q is 'C' or 'Y';
             }
-            list.Add(new LoggedQso(t, call, mode, rst, qrg, Col(c, 22), Col(c, 21), entity, confirmed));
+            list.Add(new LoggedQso(t, call, band, mode, qrg, Col(c, 22), Col(c, 21), entity, confirmed));
         }
         return list;
     }

@@ -130,20 +130,20 @@ public sealed class MapData
         MapFeature[] arr = new MapFeature[count];
         for (int i = 0; i < count; i++)
         {
-            // Each feature has a 9-byte bounding header: minLat from one unsigned byte in tenths
-            // of a degree, the rest as int16 in hundredths; a varint length of the encoded outline
-            // follows.
+            // Each feature has a 9-byte bounding header: minZoom from one unsigned byte in tenths,
+            // the bounding box as int16 in hundredths of a degree; a varint length of the encoded
+            // outline follows.
             if (p + 9 > end) throw new InvalidDataException("Uszkodzony plik danych mapy.");
-            float minLat = d[p] / 10f;
+            float minZoom = d[p] / 10f;
             float minLon = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 1)) / 100f;
-            float maxLat = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 3)) / 100f;
+            float minLat = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 3)) / 100f;
             float maxLon = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 5)) / 100f;
-            float minLen = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 7)) / 100f;
+            float maxLat = BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(p + 7)) / 100f;
             p += 9;
             int len = (int)ReadVar(d, ref p);
             if (len < 0 || p + len > end) throw new InvalidDataException("Uszkodzony plik danych mapy.");
             // Only the offset is stored; the outline bytes stay in _data until Decode reads them.
-            arr[i] = new MapFeature(this, polygons, minLat, minLon, maxLat, maxLon, minLen, p);
+            arr[i] = new MapFeature(this, polygons, minZoom, minLon, minLat, maxLon, maxLat, p);
             p += len;
         }
         _layers.Add(new MapLayer(kind, lod, arr));
