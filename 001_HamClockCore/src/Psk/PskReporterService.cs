@@ -149,7 +149,7 @@ public sealed class PskReporterService : IAsyncDisposable
                 attempt = 0;
             // The shift is capped at 6, giving 5, 10, 20, 40, 80, 160, then 300 s for every later
             // attempt, since 5 × 64 = 320 is cut to 300.
-            var backoff = (int)Math.Min(300, 5 * (1 << Math.Min(attempt++, 6)));
+            var backoff = Math.Min(300, 5 * (1 << Math.Min(attempt++, 6)));
             SetStatus(false, Lang.formatText("Psk", "Retry", "PSKReporter disconnected - retrying in {0} s", backoff));
             try { await Task.Delay(TimeSpan.FromSeconds(backoff), ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; }
         }

@@ -112,10 +112,9 @@ public sealed class RigctldClient : IRigLink, IAsyncDisposable
                 var tick = 0;
                 while (!ct.IsCancellationRequested)
                 {
-                    var every = tick++;
                     // PTT is asked on even ticks only (0, 2, 4…). At 1500 ms that reads transmit
                     // state every 3 s.
-                    await PollAsync(every % 2 == 0, ct).ConfigureAwait(false);
+                    await PollAsync(tick++ % 2 == 0, ct).ConfigureAwait(false);
                     await Task.Delay(PollInterval, ct).ConfigureAwait(false);
                 }
             }
