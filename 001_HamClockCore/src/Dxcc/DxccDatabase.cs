@@ -266,7 +266,7 @@ public sealed class DxccDatabase
         var entities = new Dictionary<int, DxccEntity>();
         var exact = new Dictionary<string, int>(StringComparer.Ordinal);
         var prefixes = new Dictionary<string, int>(StringComparer.Ordinal);
-        var instanceEntities = new Dictionary<int, DxccEntity>();
+        var ctyOnlyEntities = new Dictionary<int, DxccEntity>();
         var tzFromCty = new Dictionary<int, double>();
         int maxLen = 0;
 
@@ -323,13 +323,13 @@ public sealed class DxccDatabase
 
                 // Entities missing from dxcc.csv are collected on the side and added only after
                 // all rows are read, so dxcc.csv entries are never replaced.
-                if (!entities.ContainsKey(number) && !instanceEntities.ContainsKey(number))
+                if (!entities.ContainsKey(number) && !ctyOnlyEntities.ContainsKey(number))
                 {
                     // Podmiotu brak w dxcc.csv — nazwa z tego wiersza (przecinki
                     // w nazwie dozwolone, kolumny końcowe mają stałe położenie).
-                    var instName = string.Join(",",
+                    var ctyName = string.Join(",",
                         System.Runtime.CompilerServices.RuntimeHelpers.GetSubArray(c, 1..^8)).Trim();
-                    instanceEntities[number] = new DxccEntity(number, instName, "",
+                    ctyOnlyEntities[number] = new DxccEntity(number, ctyName, "",
                         c[^7].Trim(), Int(c[^6]), Int(c[^5]), Dbl(c[^4]), -Dbl(c[^3]));
                 }
 
@@ -337,11 +337,11 @@ public sealed class DxccDatabase
                     StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < prefs.Length; i++)
                 {
-                    var ct = prefs[i];
+                    var token = prefs[i];
                     // Everything from the first override marker on, such as a zone in "(…)" or
                     // "[…]", is cut off, so "=K1ABC(5)" becomes the exact call "K1ABC".
-                    var cut = ct.AsSpan().IndexOfAny("([<{~".AsSpan());
-                    var text = (cut < 0 ? ct : ct[..cut]).ToUpperInvariant();
+                    var cut = token.AsSpan().IndexOfAny("([<{~".AsSpan());
+                    var text = (cut < 0 ? token : token[..cut]).ToUpperInvariant();
 
                     // „=” oznacza pełny znak (wyjątek), nie prefiks.
                     if (text.StartsWith('='))
@@ -362,7 +362,7 @@ public sealed class DxccDatabase
         }
 
         // Podmioty znane tylko z cty.csv.
-        foreach (var (number, entity) in instanceEntities)
+        foreach (var (number, entity) in ctyOnlyEntities)
             entities.TryAdd(number, entity);
         // Strefa czasowa z cty.csv dla wszystkich podmiotów.
         foreach (var (number, offset) in tzFromCty)

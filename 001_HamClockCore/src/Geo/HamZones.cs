@@ -26,7 +26,7 @@ public sealed class HamZone
         // Winding is computed here because zone rings arrive as plain degree points; bounds cover
         // every ring, holes included.
         _ccw = new bool[rings.Length];
-        float lo = float.MaxValue, la = float.MaxValue, lx = float.MinValue, ha = float.MinValue;
+        float minLon = float.MaxValue, minLat = float.MaxValue, maxLon = float.MinValue, maxLat = float.MinValue;
         for (int r = 0; r < rings.Length; r++)
         {
             float[] pts = rings[r];
@@ -36,13 +36,13 @@ public sealed class HamZone
             {
                 int j = i + 1 == m ? 0 : i + 1;
                 area += (double)pts[2 * i] * pts[2 * j + 1] - (double)pts[2 * j] * pts[2 * i + 1];
-                lo = Math.Min(lo, pts[2 * i]); lx = Math.Max(lx, pts[2 * i]);
-                la = Math.Min(la, pts[2 * i + 1]); ha = Math.Max(ha, pts[2 * i + 1]);
+                minLon = Math.Min(minLon, pts[2 * i]); maxLon = Math.Max(maxLon, pts[2 * i]);
+                minLat = Math.Min(minLat, pts[2 * i + 1]); maxLat = Math.Max(maxLat, pts[2 * i + 1]);
             }
             // Shoelace sign with longitude as x: positive means counter-clockwise.
             _ccw[r] = area > 0;
         }
-        MinLon = lo; MinLat = la; MaxLon = lx; MaxLat = ha;
+        MinLon = minLon; MinLat = minLat; MaxLon = maxLon; MaxLat = maxLat;
     }
 
     public HamZoneKind Kind { get; }

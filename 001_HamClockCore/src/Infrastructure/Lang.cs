@@ -237,9 +237,9 @@ public static partial class Lang
                 return n>1?new string(buf,0,n-1):null;
             }
             // Checked in POSIX priority order. "C" and "POSIX" carry no language and are skipped.
-            foreach(var var in new[] {"LC_ALL","LC_MESSAGES","LANG"})
+            foreach(var name in new[] {"LC_ALL","LC_MESSAGES","LANG"})
             {
-                var lang=Environment.GetEnvironmentVariable(var);
+                var lang=Environment.GetEnvironmentVariable(name);
                 if(string.IsNullOrWhiteSpace(lang)||lang=="C"||lang=="POSIX") continue;
                 // Drops the charset and modifier and converts to BCP-47 form, e.g. "pl_PL.UTF-8"
                 // becomes "pl-PL".

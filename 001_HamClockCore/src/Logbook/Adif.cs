@@ -222,11 +222,11 @@ public static class Adif
 
             // Only the first two colon-separated parts are used, so a data-type suffix such as
             // <NAME:4:S> is ignored.
-            var colon = tag.Split(':');
-            var name = colon[0].Trim().ToUpperInvariant();
+            var parts = tag.Split(':');
+            var name = parts[0].Trim().ToUpperInvariant();
             if (name.Length == 0) continue;
 
-            if (colon.Length == 1)
+            if (parts.Length == 1)
             {
                 if (name == "EOR")
                 {
@@ -239,7 +239,7 @@ public static class Adif
                 continue;
             }
 
-            if (!int.TryParse(colon[1].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int len)
+            if (!int.TryParse(parts[1].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int len)
                 || len < 0) continue;
             // The declared length is clamped to the bytes that remain, so a truncated last field
             // gives a short value instead of an out-of-range read.

@@ -81,11 +81,11 @@ public sealed class AuroraMap
         double dl = pos - la, dn = elon - lo;
         int lo2 = lo + 1 == LonCount ? 0 : lo + 1;      // zawijanie długości jest ciągłe
         int row = la * LonCount, row2 = row + LonCount;
-        double s = _p[row + lo];
-        double e = _p[row + lo2];
-        double w = _p[row2 + lo];
-        double n = _p[row2 + lo2];
-        return (s + (e - s) * dn) * (1 - dl) + (w + (n - w) * dn) * dl;
+        double sw = _p[row + lo];
+        double se = _p[row + lo2];
+        double nw = _p[row2 + lo];
+        double ne = _p[row2 + lo2];
+        return (sw + (se - sw) * dn) * (1 - dl) + (nw + (ne - nw) * dn) * dl;
     }
 
     /// <summary>'coordinates' to tablice [lon_wsch, lat, moc]; kolejności nie ufamy - każdy punkt

@@ -28,15 +28,16 @@ public sealed class DrapGrid
         // steps of 4 gives 356 + 4 = 360.
         _wrap = lons.Length > 1 && lons[^1] - lons[0] + (lons[1] - lons[0]) >= 359.9;
 
-        var mi = 0;
+        var maxIndex = 0;
         // A strict comparison keeps the first cell when several share the maximum.
         for (var i = 1; i < values.Length; i++)
-            if (values[i] > values[mi])
-                mi = i;
-        Max = values.Length > 0 ? values[mi] : 0;           // szczyt i jego położenie
-        // Values are row-major, so mi / W is the latitude row and mi % W is the longitude column.
-        MaxLat = values.Length > 0 ? lats[mi / lons.Length] : 0;
-        MaxLon = values.Length > 0 ? lons[mi % lons.Length] : 0;
+            if (values[i] > values[maxIndex])
+                maxIndex = i;
+        Max = values.Length > 0 ? values[maxIndex] : 0;           // szczyt i jego położenie
+        // Values are row-major, so maxIndex / W is the latitude row and maxIndex % W is the
+        // longitude column.
+        MaxLat = values.Length > 0 ? lats[maxIndex / lons.Length] : 0;
+        MaxLon = values.Length > 0 ? lons[maxIndex % lons.Length] : 0;
         RecoveryTime = H("Estimated Recovery Time");
         XRayMessage = H("X-RAY Message");
         XRayWarning = H("X-RAY Warning");
@@ -172,18 +173,18 @@ public sealed class DrapGrid
         // order, whatever order the file lists them in.
         rows.Sort((a, b) => a.Lat.CompareTo(b.Lat));
         var lats = new double[rows.Count];
-        var vals2 = new float[rows.Count * lons.Length];
+        var values = new float[rows.Count * lons.Length];
         for (var i = 0; i < rows.Count; i++)
         {
             // Latitudes must be strictly increasing, so a duplicate is rejected.
             if (i > 0 && rows[i].Lat == rows[i - 1].Lat)
                 throw new InvalidDataException("D-RAP: powtórzona szerokość " + rows[i].Lat + ".");
             lats[i] = rows[i].Lat;
-            Array.Copy(rows[i].Vals, 0, vals2, i * lons.Length, lons.Length);
+            Array.Copy(rows[i].Vals, 0, values, i * lons.Length, lons.Length);
         }
         if (!header.TryGetValue("Product Valid At", out var valid) || !ParseTime(valid, out var productTime))
             throw new InvalidDataException("D-RAP: brak czasu ważności mapy.");
-        return new DrapGrid(lats, lons, vals2, productTime, header);
+        return new DrapGrid(lats, lons, values, productTime, header);
     }
 
     private static double[] Numbers(string s, string what)

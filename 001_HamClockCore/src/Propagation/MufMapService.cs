@@ -251,7 +251,7 @@ public sealed class MufMapService
         using var doc = JsonDocument.Parse(json);
         if (!doc.RootElement.TryGetProperty("features", out var features) || features.ValueKind != JsonValueKind.Array)
             throw new InvalidDataException("KC2G: brak „features” w GeoJSON.");
-        var tmp = new Dictionary<(double, string), (int, List<(double Lat, double Lon)[]>)>();
+        var groups = new Dictionary<(double, string), (int, List<(double Lat, double Lon)[]>)>();
         foreach (var f in features.EnumerateArray())
         {
             if (f.ValueKind != JsonValueKind.Object
@@ -259,7 +259,7 @@ public sealed class MufMapService
                 || geom.ValueKind != JsonValueKind.Object) continue;
             double v = double.NaN;
             int level = -1;
-            string cut = "";
+            string stroke = "";
             if (f.TryGetProperty("properties", out var props) && props.ValueKind == JsonValueKind.Object)
             {
                 if (props.TryGetProperty("level-value", out var lv)) Num(lv, out v);
@@ -268,7 +268,7 @@ public sealed class MufMapService
                 if (props.TryGetProperty("level-index", out var li)
                     && li.ValueKind == JsonValueKind.Number && li.TryGetInt32(out var lix)) level = lix;
                 if (props.TryGetProperty("stroke", out var st) && st.ValueKind == JsonValueKind.String)
-                    cut = st.GetString()?.Trim() ?? "";
+                    stroke = st.GetString()?.Trim() ?? "";
             }
             // Features with no usable value are skipped entirely rather than grouped under NaN.
             if (double.IsNaN(v)) continue;
@@ -277,10 +277,10 @@ public sealed class MufMapService
             // Grouping key is the value rounded to 3 decimals plus stroke, so features such as
             // 7.0001 and 7.0004 with the same color merge into one contour. The first feature seen
             // for a key sets its level-index.
-            var key = (Math.Round(v, 3), cut);
+            var key = (Math.Round(v, 3), stroke);
             // The tuple holds a reference to the list, so lines added to acc.Item2 land in the
             // dictionary entry even though acc is a copy.
-            if (!tmp.TryGetValue(key, out var acc)) { acc = (level, new List<(double, double)[]>()); tmp[key] = acc; }
+            if (!groups.TryGetValue(key, out var acc)) { acc = (level, new List<(double, double)[]>()); groups[key] = acc; }
             // Unknown or missing geometry types add no lines; such a key is filtered out at the
             // end unless another feature fills it.
             switch (type)
@@ -297,7 +297,7 @@ public sealed class MufMapService
                     break;
             }
         }
-        return tmp.Where(kv => kv.Value.Item2.Count > 0)
+        return groups.Where(kv => kv.Value.Item2.Count > 0)
             .Select(kv => new MufContour(kv.Key.Item1, kv.Value.Item1, kv.Key.Item2,
                 kv.Value.Item2))
             .OrderBy(c => c.Value).ToList();

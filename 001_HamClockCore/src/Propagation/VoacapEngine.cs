@@ -606,7 +606,7 @@ public sealed class VoacapEngine : IDisposable
     }
 
     /// <summary>
-    /// "PROGRESS next total" → postęp mapy. Spóźniona linia postępu po dostarczonej
+    /// "PROGRESS done total" → postęp mapy. Spóźniona linia postępu po dostarczonej
     /// już odpowiedzi jest pomijana.
     /// </summary>
     private static void ReportProgress(AreaJob job, string rest)
@@ -618,7 +618,7 @@ public sealed class VoacapEngine : IDisposable
         }
         var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length >= 3
-            && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int next)
+            && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int done)
             && int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int total)
             && total > 0)
         {
@@ -626,7 +626,7 @@ public sealed class VoacapEngine : IDisposable
             {
                 // Example: "PROGRESS 30 120" reports 0.25. Out-of-range counts are clamped to
                 // 0..1, and a total of zero or less is ignored.
-                job.Progress.Report(Math.Clamp(next / (double)total, 0, 1));
+                job.Progress.Report(Math.Clamp(done / (double)total, 0, 1));
             }
             catch (Exception ex)
             {

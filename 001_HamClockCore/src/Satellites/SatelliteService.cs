@@ -59,7 +59,7 @@ public sealed class SatelliteService
     private void Apply(string text)
     {
         var built = new Dictionary<int, Satellite>();
-        Dictionary<int, (string D, string L, List<Transponder> T)> meta;
+        Dictionary<int, (string Desc, string Lotw, List<Transponder> Rows)> meta;
         using (_sync.EnterScope()) meta = _meta;
 
         foreach (var t in Tle.ParseFile(text))
@@ -69,13 +69,13 @@ public sealed class SatelliteService
                 var s = new Satellite(t);
                 if (meta.TryGetValue(t.Norad, out var m))
                 {
-                    if (m.D.Length > 0) s.DisplayName = m.D;
+                    if (m.Desc.Length > 0) s.DisplayName = m.Desc;
                     // Without a LotW name from metadata, the display name in upper case is used,
                     // so "AO-91" with no override gives "AO-91" upper-cased.
-                    s.LotwName = m.L.Length > 0 ? m.L : s.DisplayName.ToUpperInvariant();
+                    s.LotwName = m.Lotw.Length > 0 ? m.Lotw : s.DisplayName.ToUpperInvariant();
                     // The transponder list is shared by reference with the metadata map, not
                     // copied.
-                    s.Transponders = m.T;
+                    s.Transponders = m.Rows;
                 }
                 built[t.Norad] = s;
             }
@@ -93,7 +93,7 @@ public sealed class SatelliteService
     /// </summary>
     private void LoadMeta()
     {
-        var map = new Dictionary<int, (string D, string L, List<Transponder> T)>();
+        var map = new Dictionary<int, (string Desc, string Lotw, List<Transponder> Rows)>();
 
         // Order matters: the user file is read second so its name and LotW name can override the
         // shared file's values.
@@ -115,8 +115,8 @@ public sealed class SatelliteService
                     if (!map.TryGetValue(norad, out var e)) e = ("", "", []);
                     // The shared file only fills an empty name, keeping its first value for
                     // duplicate NORAD rows; the user file always overwrites.
-                    if (f[1].Trim().Length > 0 && (user || e.D.Length == 0)) e.D = f[1].Trim();
-                    if (f[2].Trim().Length > 0 && (user || e.L.Length == 0)) e.L = f[2].Trim().ToUpperInvariant();
+                    if (f[1].Trim().Length > 0 && (user || e.Desc.Length == 0)) e.Desc = f[1].Trim();
+                    if (f[2].Trim().Length > 0 && (user || e.Lotw.Length == 0)) e.Lotw = f[2].Trim().ToUpperInvariant();
 
                     // Transponder rows need all 12 fields and numeric low uplink and downlink;
                     // rows with fewer fields still contribute names.
@@ -128,7 +128,7 @@ public sealed class SatelliteService
                         long.TryParse(f[7], out var downHigh);
                         double.TryParse(f[11], System.Globalization.NumberStyles.Float,
                                         System.Globalization.CultureInfo.InvariantCulture, out var ctcss);
-                        e.T.Add(new Transponder
+                        e.Rows.Add(new Transponder
                         {
                             Norad = norad, Description = f[3].Trim(),
                             UpLow = upLow, UpHigh = Math.Max(upHigh, upLow),

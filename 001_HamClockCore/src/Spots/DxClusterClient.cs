@@ -461,9 +461,9 @@ public sealed class DxClusterClient
     private async Task LoginAsync(CancellationToken ct)
     {
         var myCall = MyCall();
-        foreach (var (cmd, delay, isPassword) in _node.InitLines(myCall))
+        foreach (var (cmd, pause, isPassword) in _node.InitLines(myCall))
         {
-            if (delay)
+            if (pause)
                 await Task.Delay(500, ct).ConfigureAwait(false);
             // Empty commands are skipped, so an entry can be a pure 500 ms pause.
             if (cmd.Length > 0)

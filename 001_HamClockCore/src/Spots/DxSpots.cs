@@ -309,8 +309,8 @@ public static partial class DxSpotParser
             string dateStr = m.Groups["date"].Value;
             // The colon is dropped so "12:34" and "1234" both fit the HHmm part of the formats.
             string timeStr = m.Groups["time"].Value.Replace(":", "");
-            string[] days = ["d-MMM-yyyy HHmm", "yyyy-MM-dd HHmm"];
-            if (!DateTime.TryParseExact(dateStr + " " + timeStr, days, CultureInfo.InvariantCulture,
+            string[] formats = ["d-MMM-yyyy HHmm", "yyyy-MM-dd HHmm"];
+            if (!DateTime.TryParseExact(dateStr + " " + timeStr, formats, CultureInfo.InvariantCulture,
                                         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime when))
                 return null;
             return Make(m.Groups["call"].Value, m.Groups["freq"].Value, m.Groups["comment"].Value,

@@ -282,8 +282,7 @@ public sealed class WsjtxService : IAsyncDisposable
 
     private void Handle(byte[] data, IPEndPoint from)
     {
-        if (!WsjtxProtocol.TryPeek(data, out var type, out string? idOpt)) return;
-        string id = idOpt ?? "";
+        if (!WsjtxProtocol.TryPeek(data, out var type, out string id)) return;
 
         // Requests FROM the external hub program (JTAlert etc.) - to WSJT-X, forward as-is
         if (IsRequest(type))
@@ -300,10 +299,10 @@ public sealed class WsjtxService : IAsyncDisposable
 
         var msg = WsjtxProtocol.Parse(data);
         if (msg == null) return;
-        bool added = false;
+        bool stateChanged = false;
         var instance = _instances.GetOrAdd(msg.Id, id =>
         {
-            added = true;
+            stateChanged = true;
             return new WsjtxInstance(id);
         });
         instance.EndPoint = from;
@@ -311,19 +310,19 @@ public sealed class WsjtxService : IAsyncDisposable
         switch (msg)
         {
             case WsjtxHeartbeat hb:
-                if (instance.Version != hb.Version) { instance.Version = hb.Version; added = true; }
+                if (instance.Version != hb.Version) { instance.Version = hb.Version; stateChanged = true; }
                 break;
             case WsjtxStatus st:
                 instance.Status = st;
                 break;
             case WsjtxClose:
                 _instances.TryRemove(instance.Id, out _);
-                added = true;
+                stateChanged = true;
                 break;
         }
         try { MessageReceived?.Invoke(instance, msg); }
         catch (Exception ex) { Log.AddException(ex, "WSJT-X MessageReceived"); }
-        if (added) RaiseState();
+        if (stateChanged) RaiseState();
     }
 
     private void RaiseState()

@@ -54,19 +54,19 @@ public sealed record WsjtxText(
         if (w[0] is "CQ" or "QRZ" or "DE")
         {
             // CQ [modifier] call [locator]: a second word that is not a call is a modifier
-            var nextW = 1;
+            var callIndex = 1;
             var cqModifier = "";
             // With only two words the second is always taken as the call, so "CQ DX" gives Empty.
             if (w.Length >= 3 && !LooksLikeCall(w[1]))
             {
                 cqModifier = w[1];
-                nextW = 2;
+                callIndex = 2;
             }
-            var call = CleanCall(w[nextW]);
+            var call = CleanCall(w[callIndex]);
             // An empty call (from "<...>") is let through and gives a CQ with a blank From.
             if (!LooksLikeCall(call) && call.Length > 0)
                 return Empty;
-            var grid = nextW + 1 < w.Length && IsGrid(w[nextW + 1]) ? w[nextW + 1] : "";
+            var grid = callIndex + 1 < w.Length && IsGrid(w[callIndex + 1]) ? w[callIndex + 1] : "";
             return new WsjtxText(WsjtxTextKind.Cq, call, "", grid, "", cqModifier);
         }
 
@@ -119,15 +119,15 @@ public sealed record WsjtxText(
 
         // must have at least one digit and one letter
         var hasDigit = false;
-        var hasUpper = false;
+        var hasLetter = false;
         foreach (var ch in s)
         {
             if (char.IsAsciiDigit(ch))
                 hasDigit = true;
             else if (char.IsAsciiLetter(ch))
-                hasUpper = true;
+                hasLetter = true;
         }
 
-        return hasDigit && hasUpper;
+        return hasDigit && hasLetter;
     }
 }
