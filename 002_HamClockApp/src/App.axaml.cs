@@ -26,7 +26,7 @@ public class App : Avalonia.Application
         {
             var vm = new MainViewModel();
 
-            // Orientacja layoutu z CLI: --layout=HEADER|FOOTER|DOCK
+            // Orientacja layoutu z CLI: --layout=AUTO|LANDSCAPE|PORTRAIT
             var args = desktop.Args ?? [];
             var layoutArg = args.FirstOrDefault(a =>
                 a.StartsWith("--layout=", StringComparison.OrdinalIgnoreCase));
@@ -148,7 +148,7 @@ public class App : Avalonia.Application
                 // The optional number after the path is the delay in seconds before the capture
                 // (it feeds TimeSpan.FromSeconds below), 25 when absent or not an integer; e.g.
                 // "--screenshot out.png 40" waits 40 s.
-                int delayMs = sshIdx + 2 < args.Length && int.TryParse(args[sshIdx + 2], out var d) ? d : 25;
+                int delaySeconds = sshIdx + 2 < args.Length && int.TryParse(args[sshIdx + 2], out var d) ? d : 25;
                 var viewArg = Array.FindIndex(args, a => a.StartsWith("--view=", StringComparison.OrdinalIgnoreCase));
                 if (viewArg >= 0) vm.SetMapViewCommand.Execute(args[viewArg][7..]);
                 // --globe-center=LAT,LON,OBS — wymuszenie pozycji globu (weryfikacja)
@@ -157,19 +157,19 @@ public class App : Avalonia.Application
                 {
                     var t = gc[15..].Split(',');
                     if (t.Length >= 2 && double.TryParse(t[0], System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var gl)
+                            System.Globalization.CultureInfo.InvariantCulture, out var lat)
                         && double.TryParse(t[1], System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture, out var go))
+                            System.Globalization.CultureInfo.InvariantCulture, out var lon))
                         win.Opened += (_, _) => DispatcherTimer.RunOnce(() =>
                         {
                             // The zoom is used only when exactly three values were given;
                             // otherwise 0 is passed.
                             double zoom = t.Length == 3 && double.TryParse(t[2],
                                 System.Globalization.NumberStyles.Float,
-                                System.Globalization.CultureInfo.InvariantCulture, out var zz) ? zz : 0;
+                                System.Globalization.CultureInfo.InvariantCulture, out var z) ? z : 0;
                             // CenterOn na wszystkich widokach globu (panel i okno)
                             foreach (var g in win.GetVisualDescendants().OfType<GlobeMapView>())
-                                g.CenterOn(gl, go, zoom);
+                                g.CenterOn(lat, lon, zoom);
                         }, TimeSpan.FromSeconds(2));
                 }
                 // --tab=N — przełącz panel (0 DXPED, 1 POTA, 2 SOTA, 3 WWFF, 4 LLOTA, 5 CONTESTS, 6 SATS) lub nazwa
@@ -184,7 +184,7 @@ public class App : Avalonia.Application
                 }
                 // --select-first — zaznacz pierwszy spot klastra (preferowany AS/OC/SA)
                 if (args.Any(a => a.Equals("--select-first", StringComparison.OrdinalIgnoreCase)))
-                    Task.Delay(TimeSpan.FromSeconds(Math.Max(3, delayMs - 12))).ContinueWith(_ =>
+                    Task.Delay(TimeSpan.FromSeconds(Math.Max(3, delaySeconds - 12))).ContinueWith(_ =>
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
                             var first = vm.ClusterRows.FirstOrDefault(r =>
@@ -215,7 +215,7 @@ public class App : Avalonia.Application
                     a.StartsWith("--settings-rig=", StringComparison.OrdinalIgnoreCase))?[15..].ToUpperInvariant();
                 // --satellites — okno satelitów, zrzut tego okna
                 bool satellites = args.Any(a => a.Equals("--satellites", StringComparison.OrdinalIgnoreCase));
-                Task.Delay(TimeSpan.FromSeconds(delayMs)).ContinueWith(_ =>
+                Task.Delay(TimeSpan.FromSeconds(delaySeconds)).ContinueWith(_ =>
                     Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
                     {
                         if (satellites)
@@ -306,7 +306,7 @@ public class App : Avalonia.Application
         // are not passed on.
         if (Log.DebugMode) psi.ArgumentList.Add("--debug");
         // start PO zamknięciu tego procesu
-        ((IControlledApplicationLifetime)desktop).Exit += (_, _) =>
+        desktop.Exit += (_, _) =>
         {
             try
             {

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             toggle.Bind(TemplatedControl.ForegroundProperty, new Binding("Brush"));
             toggle.Bind(ContentControl.ContentProperty, new Binding("Name"));
             // ToggleButton.IsChecked binds two-way by default, so a click writes back to the
-            // item's IsChecked.
+            // item's IsOn.
             toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn"));
             return toggle;
         }
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         /// One bar of the chart: fixed 9px wide, with height, fill and tooltip taken from the bound
         /// item.
         /// </summary>
-        public static object BuildTippedBorder(IServiceProvider provider)
+        public static object BuildKpBar(IServiceProvider provider)
         {
             var border = new Border();
             border.Width = 9d;
@@ -59,10 +59,10 @@ public partial class MainWindow : Window
             return border;
         }
 
-        public static object BuildGridLayout(IServiceProvider provider)
+        public static object BuildBandConditionRow(IServiceProvider provider)
         {
             var grid = new Grid();
-            // Sunrise takes the leftover width; the two fixed 62px columns keep the readings
+            // The band name takes the leftover width; the two fixed 62px columns keep the readings
             // aligned regardless of text length.
             grid.ColumnDefinitions = new ColumnDefinitions
             {
@@ -71,28 +71,28 @@ public partial class MainWindow : Window
                 new ColumnDefinition(new GridLength(62d, GridUnitType.Pixel))
             };
 
-            var sunrise = new TextBlock();
+            var band = new TextBlock();
             // Column 0 is the default, so no SetColumn call is needed.
-            grid.Children.Add(sunrise);
-            sunrise.Classes.Add("mono");
-            sunrise.FontSize = 12d;
-            sunrise.Bind(TextBlock.TextProperty, new Binding("Name"));
+            grid.Children.Add(band);
+            band.Classes.Add("mono");
+            band.FontSize = 12d;
+            band.Bind(TextBlock.TextProperty, new Binding("Name"));
 
-            var xray = new TextBlock();
-            grid.Children.Add(xray);
-            Grid.SetColumn(xray, 1);
-            xray.FontSize = 12d;
-            xray.FontWeight = FontWeight.Bold;
-            xray.Bind(TextBlock.ForegroundProperty, new Binding("DayBrush"));
-            xray.Bind(TextBlock.TextProperty, new Binding("Day"));
+            var day = new TextBlock();
+            grid.Children.Add(day);
+            Grid.SetColumn(day, 1);
+            day.FontSize = 12d;
+            day.FontWeight = FontWeight.Bold;
+            day.Bind(TextBlock.ForegroundProperty, new Binding("DayBrush"));
+            day.Bind(TextBlock.TextProperty, new Binding("Day"));
 
-            var mufd = new TextBlock();
-            grid.Children.Add(mufd);
-            Grid.SetColumn(mufd, 2);
-            mufd.FontSize = 12d;
-            mufd.FontWeight = FontWeight.Bold;
-            mufd.Bind(TextBlock.ForegroundProperty, new Binding("NightBrush"));
-            mufd.Bind(TextBlock.TextProperty, new Binding("Night"));
+            var night = new TextBlock();
+            grid.Children.Add(night);
+            Grid.SetColumn(night, 2);
+            night.FontSize = 12d;
+            night.FontWeight = FontWeight.Bold;
+            night.Bind(TextBlock.ForegroundProperty, new Binding("NightBrush"));
+            night.Bind(TextBlock.TextProperty, new Binding("Night"));
 
             return grid;
         }

@@ -10,7 +10,7 @@ namespace HamClock.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds one radio entry of the layout menu, adds it to ModeMenu and returns it; entries
+    /// Builds one radio entry of the layout menu, adds it to PanelsMenu and returns it; entries
     /// sharing GroupName "layout" act as one choice.
     /// </summary>
     private Avalonia.Controls.MenuItem RadioItem(string text, string value)

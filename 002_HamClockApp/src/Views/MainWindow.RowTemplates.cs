@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         BandChipsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowBuilders.BuildWrapPanel(null!));
         BandChipsList.ItemTemplate = new FuncDataTemplate<BandChip>((_, _) => (Control)MainWindowBuilders.BuildChipToggle(null!));
         KpBarsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowBuilders.BuildStackPanel(null!));
-        KpBarsList.ItemTemplate = new FuncDataTemplate<KpBar>((_, _) => (Control)MainWindowBuilders.BuildTippedBorder(null!));
-        BandConditionsList.ItemTemplate = new FuncDataTemplate<BandConditionRow>((_, _) => (Control)MainWindowBuilders.BuildGridLayout(null!));
+        KpBarsList.ItemTemplate = new FuncDataTemplate<KpBar>((_, _) => (Control)MainWindowBuilders.BuildKpBar(null!));
+        BandConditionsList.ItemTemplate = new FuncDataTemplate<BandConditionRow>((_, _) => (Control)MainWindowBuilders.BuildBandConditionRow(null!));
     }
 }

@@ -21,15 +21,15 @@ public partial class MainWindow : Window
     /// <summary>Zrzut okien do PNG.</summary>
     public void SaveScreenshot(string path)
         {
-            string Np(string suffix) =>
+            string WithSuffix(string suffix) =>
                 Path.Combine(Path.GetDirectoryName(path) ?? "",
                     Path.GetFileNameWithoutExtension(path) + suffix + Path.GetExtension(path));
             // The main window keeps the given path; the map and floating dock windows get the same
             // name with a suffix before the extension, e.g. shot.png becomes shot_map.png.
             Snap(this, path);
-            if (_mapWindow != null) Snap(_mapWindow, Np("_map"));
+            if (_mapWindow != null) Snap(_mapWindow, WithSuffix("_map"));
             foreach (var it in _dock?.Items ?? [])
-                if (it.FloatWindow != null) Snap(it.FloatWindow, Np("_" + it.Id.ToLowerInvariant()));
+                if (it.FloatWindow != null) Snap(it.FloatWindow, WithSuffix("_" + it.Id.ToLowerInvariant()));
         }
         /// <summary>
         /// Each window is captured on its own, so one failed capture is logged and the rest still

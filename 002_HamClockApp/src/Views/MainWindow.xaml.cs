@@ -430,10 +430,9 @@ public partial class MainWindow : Window
         // touching state.
         if (_mapWindow != w) return;
         _mapWindow = null;
-        var keep = ((ContentControl)w).Content as Border;
         // MapArea is unhooked from the closed window's border so it can be parented by the dock
         // again.
-        if (keep != null) keep.Child = null;
+        if (w.Content is Border frame) frame.Child = null;
         // On application shutdown the map is not put back; the saved state already says it was
         // out.
         if (_closing || _dock == null) return;

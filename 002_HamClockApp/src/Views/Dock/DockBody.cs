@@ -189,7 +189,7 @@ internal sealed class DockBody : Panel
             }
 
             double lw = hasL ? leftW + Split : 0;
-            var right = Math.Max(0, W - lw - (hasR ? rightW + Split : 0));
+            var centerWidth = Math.Max(0, W - lw - (hasR ? rightW + Split : 0));
             if (hasL)
             {
                 LeftRect = new Rect(0, 0, leftW, H);
@@ -201,7 +201,7 @@ internal sealed class DockBody : Panel
                 _sRightRect = new Rect(W - rightW - Split, 0, Split, H);
             }
 
-            CenterRect = new Rect(lw, 0, right, H);
+            CenterRect = new Rect(lw, 0, centerWidth, H);
             if (hasMap)
             {
                 // The bottom height is kept between 110 and whatever leaves the map 220 plus a
@@ -209,11 +209,11 @@ internal sealed class DockBody : Panel
                 double bh = hasB
                     ? Math.Clamp(_bottomHeight, MinBottom, Math.Max(MinBottom, H - MinMap - Split))
                     : 0;
-                MapRect = new Rect(lw, 0, right, Math.Max(0, H - (hasB ? bh + Split : 0)));
+                MapRect = new Rect(lw, 0, centerWidth, Math.Max(0, H - (hasB ? bh + Split : 0)));
                 if (hasB)
                 {
-                    BottomRect = new Rect(lw, H - bh, right, bh);
-                    _sBottomRect = new Rect(lw, MapRect.Bottom, right, Split);
+                    BottomRect = new Rect(lw, H - bh, centerWidth, bh);
+                    _sBottomRect = new Rect(lw, MapRect.Bottom, centerWidth, Split);
                 }
             }
             else if (hasB)

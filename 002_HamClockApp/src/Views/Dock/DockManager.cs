@@ -708,7 +708,7 @@ namespace HamClock.App.Views.Dock
             var w = size.Width;
             var h = size.Height;
             var center = _body.CenterRect;
-            Rect left, right, bottom, tab;
+            Rect left, right, bottom, floatRect;
             if (_orientation != DockOrientation.Portrait)
             {
                 // An empty zone has no rectangle, so a drop strip up to 200 px wide (a quarter of
@@ -718,7 +718,7 @@ namespace HamClock.App.Views.Dock
                 // With the map in its own window the bottom zone takes the centre, so its strip
                 // covers the centre rectangle.
                 bottom = _body.BottomRect.Width > 0 ? _body.BottomRect : _mapOut ? center : new Rect(center.X, Math.Max(0, h - 180), center.Width, Math.Min(180, h));
-                tab = new Rect(center.X + center.Width / 2 - 125, 14, 250, 58);
+                floatRect = new Rect(center.X + center.Width / 2 - 125, 14, 250, 58);
             }
             else
             {
@@ -736,12 +736,12 @@ namespace HamClock.App.Views.Dock
                 // a 6 px gap between them.
                 left = split ? _body.LeftRect : new Rect(mid.X, mid.Y, mid.Width / 2 - 3, mid.Height);
                 right = split ? _body.RightRect : new Rect(mid.X + mid.Width / 2 + 3, mid.Y, mid.Width / 2 - 3, mid.Height);
-                tab = new Rect(w / 2 - 125, 14, 250, 58);
+                floatRect = new Rect(w / 2 - 125, 14, 250, 58);
             }
             Put(_strips[DockZone.Left], left.Deflate(4));
             Put(_strips[DockZone.Right], right.Deflate(4));
             Put(_strips[DockZone.Bottom], bottom.Deflate(4));
-            Put(_floatTarget, tab);
+            Put(_floatTarget, floatRect);
             foreach (var z in Zones) SetText(_strips[z], StripText(z));
             _ghostText.Text = it.Short;
             _marker.IsVisible = false;
@@ -903,16 +903,16 @@ namespace HamClock.App.Views.Dock
                 if (miss.Count == 0) ok++; else bad++;
                 Log.Add($"[TEST] Dok: {name}: {(miss.Count == 0 ? "OK" : "BŁĄD (brak: " + string.Join("; ", miss) + ")")}  →  {d}");
             }
-            DockSlot? Host(string id) => Find(id)!.Slot;
+            DockSlot? SlotOf(string id) => Find(id)!.Slot;
             await step("start", () => ApplyPreset("standard"),
                 "L: DE|DX|VOACAP|SUN  R: CLUSTER|QSO+WSJTX+PSK|DXPED+");
-            await step("klaster pod mapę", () => MoveSelected(Host("CLUSTER")!, DockZone.Bottom),
+            await step("klaster pod mapę", () => MoveSelected(SlotOf("CLUSTER")!, DockZone.Bottom),
                 "B: CLUSTER", "R: QSO+WSJTX+PSK|DXPED");
-            await step("DX niżej", () => Shift(Host("DX")!, 1), "L: DE|VOACAP|DX|SUN");
-            await step("DX wyżej", () => Shift(Host("DX")!, -1), "L: DE|DX|VOACAP|SUN");
-            await step("Słońce jako zakładka DE", () => JoinTab(Find("SUN")!, Host("DE")!), "L: DE+SUN*|DX|VOACAP ");
-            await step("wydzielenie zakładki", () => SplitOff(Host("SUN")!), "L: DE|SUN|DX|VOACAP ");
-            await step("grupa zakładek do lewej", () => MoveSelected(Host("QSO")!, DockZone.Left),
+            await step("DX niżej", () => Shift(SlotOf("DX")!, 1), "L: DE|VOACAP|DX|SUN");
+            await step("DX wyżej", () => Shift(SlotOf("DX")!, -1), "L: DE|DX|VOACAP|SUN");
+            await step("Słońce jako zakładka DE", () => JoinTab(Find("SUN")!, SlotOf("DE")!), "L: DE+SUN*|DX|VOACAP ");
+            await step("wydzielenie zakładki", () => SplitOff(SlotOf("SUN")!), "L: DE|SUN|DX|VOACAP ");
+            await step("grupa zakładek do lewej", () => MoveSelected(SlotOf("QSO")!, DockZone.Left),
                 "L: DE|SUN|DX|VOACAP|QSO+WSJTX+PSK ");
             await step("ukrycie POTA", () => Hide(Find("POTA")!), "H: [POTA]", "DXPED+SOTA+WWFF");
             await step("pokazanie POTA", () => Show(Find("POTA")!), "|POTA ");
@@ -921,7 +921,7 @@ namespace HamClock.App.Views.Dock
             var landscape = Describe();
             await step("pionowo (pierwszy raz - układ domyślny)", () => SetMode(DockOrientation.Portrait, _mapOut),
                 "Portrait", "L: DE|DX|VOACAP|SUN  R: CLUSTER|QSO+WSJTX+PSK|DXPED");
-            await step("pionowo: DE do prawej", () => MoveSelected(Host("DE")!, DockZone.Right),
+            await step("pionowo: DE do prawej", () => MoveSelected(SlotOf("DE")!, DockZone.Right),
                 "R: CLUSTER|QSO+WSJTX+PSK|DXPED+POTA+SOTA+WWFF+LLOTA+CONTESTS+SATS|DE ");
             await step("z powrotem poziomo - zapamiętany układ", () => SetMode(DockOrientation.Landscape, _mapOut),
                 landscape[(landscape.IndexOf("  L:", StringComparison.Ordinal) + 2)..]);
