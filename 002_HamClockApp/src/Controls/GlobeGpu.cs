@@ -50,12 +50,12 @@ internal sealed class SpaceDrawOperation : ICustomDrawOperation
 
     public void Render(ImmediateDrawingContext context)
     {
-        var lease = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
+        var leaseFeature = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
         // Without direct SkiaSharp access nothing is drawn.
-        if (lease is null) return;
-        using var l = lease.Lease();
-        var canvas = l.SkCanvas;
-        GlobeGpu.Gpu = l.GrContext is not null;
+        if (leaseFeature is null) return;
+        using var lease = leaseFeature.Lease();
+        var canvas = lease.SkCanvas;
+        GlobeGpu.Gpu = lease.GrContext is not null;
 
         // Kosmos: pionowy gradient tła, gwiazdy, nimb wokół kuli.
         var rect = new SKRect(0, 0, (float)Bounds.Width, (float)Bounds.Height);
@@ -131,36 +131,36 @@ internal sealed class GlobeDrawOperation : ICustomDrawOperation
     {
         var effect = GlobeGpu.Effect;
         if (effect is null) return; // bez efektu kula nie jest rysowana
-        var lf = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
-        if (lf is null) return;
+        var leaseFeature = context.TryGetFeature<ISkiaSharpApiLeaseFeature>();
+        if (leaseFeature is null) return;
         // Pomiar czasu rysowania kuli na wątku renderowania
         long t0 = RenderStats.Start();
         // The shared static builder, the one-time log flag and the GPU cleanup are all touched
         // inside the lock, so concurrent renders cannot interleave their uniforms; timing is
         // recorded even if rendering throws.
-        using (BuilderLock.EnterScope()) try { RenderCore(context, effect, lf); } finally { RenderStats.Stop("wątek renderowania: tarcza", t0); }
+        using (BuilderLock.EnterScope()) try { RenderCore(context, effect, leaseFeature); } finally { RenderStats.Stop("wątek renderowania: tarcza", t0); }
     }
 
-    private void RenderCore(ImmediateDrawingContext context, SKRuntimeEffect effect, ISkiaSharpApiLeaseFeature lf)
+    private void RenderCore(ImmediateDrawingContext context, SKRuntimeEffect effect, ISkiaSharpApiLeaseFeature leaseFeature)
     {
-        using var l = lf.Lease();
+        using var lease = leaseFeature.Lease();
         // Queued GPU resources are released here because this is the thread that owns the graphics
         // context.
-        GpuTrash.Drain(l.GrContext); // czyszczenie zasobów GPU na wątku renderowania
+        GpuTrash.Drain(lease.GrContext); // czyszczenie zasobów GPU na wątku renderowania
 
         // Shader RuntimeEffect kuli + obwódka.
-        var canvas = l.SkCanvas;
+        var canvas = lease.SkCanvas;
         if (!_logged)
         {
             _logged = true;
-            var gr = l.GrContext;
+            var gr = lease.GrContext;
             Log.Add("Glob: " + (gr is not null
                 ? "karta graficzna (Skia " + gr.Backend.ToString() + ")"
                 : "bez kontekstu GPU - shader w Skia na procesorze"));
         }
         // The texture image depends on the context, so it is fetched per lease rather than cached
         // in the frame.
-        var tex = _f.Texture.ImageFor(l.GrContext);
+        var tex = _f.Texture.ImageFor(lease.GrContext);
         // Filtr liniowy; długość geograficzna zawija się (Repeat), szerokość nie (Clamp).
         using var itex = tex.ToShader(SKShaderTileMode.Repeat, SKShaderTileMode.Clamp,
             new SKSamplingOptions(SKFilterMode.Linear));

@@ -81,12 +81,12 @@ internal sealed class GlobeTexture
 
    // Land is filled before lakes so lakes cut through it, and borders and coasts are stroked last
    // so they stay on top.
-   using(var path=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Fill,Color=Sk(s.Land)})
-     if(land!=null)c.DrawPath(land,path);
-   using(var path=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Fill,Color=Sk(s.Lake)})
-     if(lake!=null)c.DrawPath(lake,path);
-   using(var line=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Stroke,StrokeWidth=(float)(0.9*key.Scaling),Color=Sk(s.Border,s.BorderAlpha)})
-     if(borders!=null)c.DrawPath(borders,line);
+   using(var landFill=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Fill,Color=Sk(s.Land)})
+     if(land!=null)c.DrawPath(land,landFill);
+   using(var lakeFill=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Fill,Color=Sk(s.Lake)})
+     if(lake!=null)c.DrawPath(lake,lakeFill);
+   using(var borderPen=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Stroke,StrokeWidth=(float)(0.9*key.Scaling),Color=Sk(s.Border,s.BorderAlpha)})
+     if(borders!=null)c.DrawPath(borders,borderPen);
    using(var coast=new SKPaint{IsAntialias=true,Style=SKPaintStyle.Stroke,StrokeWidth=(float)(1.0*key.Scaling),Color=Sk(s.Coast,s.CoastAlpha)})
    {
      if(landEdges!=null)c.DrawPath(landEdges,coast);

@@ -94,15 +94,15 @@ internal sealed class GlobeTextureView
                 // still get a valid sphere point.
                 if (d2 > 1) { ux /= d; uy /= d; d2 = 1; }  // outside: the ring needs the base direction
                 double dx = Math.Sqrt(Math.Max(0, 1 - d2));
-                var sy = -sl * uy + cl * dx;
-                var sx = ux;
+                var sx = -sl * uy + cl * dx;
+                var sy = ux;
                 var sz = cl * uy + sl * dx;
-                gx[y] = (float)sy;
-                gy[y] = (float)sx;
+                gx[y] = (float)sx;
+                gy[y] = (float)sy;
                 gz[y] = (float)sz;
                 // The column is in 1/256 texture columns, within ±T·128. Compose adds the
                 // longitude shift and wraps the result.
-                col[y] = (int)Math.Round(Math.Atan2(sx, sy) * colScale);
+                col[y] = (int)Math.Round(Math.Atan2(sy, sx) * colScale);
                 double mv = (Math.PI - GlobeTexture.MercOfSin(sz)) * rowScale;  // in texture rows
                 // The row is capped below t − 1 so that Compose's next-row read (p0 + ts) stays
                 // inside the texture.

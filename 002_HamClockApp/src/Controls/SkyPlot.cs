@@ -87,10 +87,10 @@ public sealed class SkyPlot : Control
     // AOS and LOS dots, and the satellite itself while it is above the horizon.
     public override void Render(DrawingContext ctx)
     {
-        const double pad = 14, gridGap = 4;
+        const double pad = 14, minRadius = 4;
         // Keeps room for the labels outside the rim, with a floor of 4 so a tiny control still
         // draws a circle.
-        var r = Math.Max(gridGap, (Math.Min(Bounds.Width, Bounds.Height) / 2) - pad);
+        var r = Math.Max(minRadius, (Math.Min(Bounds.Width, Bounds.Height) / 2) - pad);
         var c = new Point(Bounds.Width / 2, Bounds.Height / 2);
 
         ctx.DrawEllipse(BackBrush, null, c, r, r);

@@ -253,8 +253,8 @@ public sealed class SpotIcon : Control
         /// </summary>
         public static Layer[] Get(SpotGlyph glyph) => Map.TryGetValue(glyph, out var layers) ? layers : [];
 
-        private static Layer F(string path, Paint p = Paint.Main) => new((Geometry)StreamGeometry.Parse(path), p);
-        private static Layer S(string path, double width, Paint p = Paint.Main) => new((Geometry)StreamGeometry.Parse(path), p, width);
+        private static Layer F(string path, Paint p = Paint.Main) => new(StreamGeometry.Parse(path), p);
+        private static Layer S(string path, double width, Paint p = Paint.Main) => new(StreamGeometry.Parse(path), p, width);
 
         private static string Circle(double cx, double cy, double r)
         {
@@ -281,9 +281,9 @@ public sealed class SpotIcon : Control
             [SpotGlyph.Program] = [F("F0 M12,22.5 C12,22.5 4.5,15.2 4.5,9.6 A7.5,7.5 0 0 1 19.5,9.6 C19.5,15.2 12,22.5 12,22.5 Z " + Circle(12, 9.6, 2.9))],
             // Trio of rings = all three managed programs at once (filter menu, tape pill).
             [SpotGlyph.All] = [
-                new((Geometry)StreamGeometry.Parse(Circle(12, 7, 4.4)), Paint.Main, 0, PotaColor),
-                new((Geometry)StreamGeometry.Parse(Circle(6.9, 16, 4.4)), Paint.Main, 0, SotaColor),
-                new((Geometry)StreamGeometry.Parse(Circle(17.1, 16, 4.4)), Paint.Main, 0, WwffColor)],
+                new(StreamGeometry.Parse(Circle(12, 7, 4.4)), Paint.Main, 0, PotaColor),
+                new(StreamGeometry.Parse(Circle(6.9, 16, 4.4)), Paint.Main, 0, SotaColor),
+                new(StreamGeometry.Parse(Circle(17.1, 16, 4.4)), Paint.Main, 0, WwffColor)],
             // Morse "CW": dash, dot, dash.
             [SpotGlyph.Cw] = [F("M1.8,10.2 H6.6 A1.8,1.8 0 0 1 6.6,13.8 H1.8 A1.8,1.8 0 0 1 1.8,10.2 Z " +
                 Circle(12, 12, 1.8) +
