@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        Settings.SdoImage = SdoImages[value].Item1;
+        Settings.SdoImage = SdoImages[value].Code;
         // Resetting the next-fetch time makes the solar tick treat the new image as due right away
         // instead of waiting for its normal interval.
         _nextSdo = DateTime.MinValue;

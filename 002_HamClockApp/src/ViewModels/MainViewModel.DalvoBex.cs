@@ -269,8 +269,8 @@ public sealed partial class MainViewModel : ObservableObject
             var why =
                 ep.Kind is "OMNIRIG"
                     ? Lang.getText("DalvoBex", "OmniRigWindowsOnly", "OmniRig only on Windows")
-                : Settings.RigKind is "AUTO" && _ral is { RigDisabled: true } r8
-                    ? Lang.formatText("DalvoBex", "RigRalDisabled", "none - {0} is disabled in Rig and Log", r8.RigSourceSet)
+                : Settings.RigKind is "AUTO" && _ral is { RigDisabled: true } ral
+                    ? Lang.formatText("DalvoBex", "RigRalDisabled", "none - {0} is disabled in Rig and Log", ral.RigSourceSet)
                 : Lang.getText("DalvoBex", "RigDisabled", "control disabled");
             RigStatus = RadioPrefix + why;
         }

@@ -34,15 +34,15 @@ public sealed partial class MainViewModel : ObservableObject {
 
     private static readonly TimeSpan QsoMapWindow = TimeSpan.FromHours(48);
     /// <summary>
-    /// M is the image code and N is the display label, and SdoNames is built from N in the same
-    /// order, so a selected index maps straight back to its code.
+    /// Code is the image code and Label is the display label, and SdoNames is built from Label in
+    /// the same order, so a selected index maps straight back to its code.
     /// </summary>
-    public static IReadOnlyList<(string M, string N)> SdoImages { get; } = [("0193", "AIA 193 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0193", "corona")), ("0171", "AIA 171 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0171", "quiet corona")), ("0304", "AIA 304 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0304", "chromosphere")), ("0211", "AIA 211 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0211", "active regions")), ("0131", "AIA 131 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0131", "flares")), ("HMIIC", "HMI - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "SdoHmiIc", "sunspots (visible light)")), ("HMIB", "HMI - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "SdoHmiB", "magnetogram"))];
+    public static IReadOnlyList<(string Code, string Label)> SdoImages { get; } = [("0193", "AIA 193 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0193", "corona")), ("0171", "AIA 171 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0171", "quiet corona")), ("0304", "AIA 304 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0304", "chromosphere")), ("0211", "AIA 211 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0211", "active regions")), ("0131", "AIA 131 Å - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "Sdo0131", "flares")), ("HMIIC", "HMI - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "SdoHmiIc", "sunspots (visible light)")), ("HMIB", "HMI - " + HamClock.Core.Infrastructure.Lang.getText("Solar", "SdoHmiB", "magnetogram"))];
     /// <summary>
     /// Computed once at type initialization, so the list follows SdoImages only as it stands at
     /// startup.
     /// </summary>
-    public static IReadOnlyList<string> SdoNames { get; } = SdoImages.Select(s => s.N).ToList();
+    public static IReadOnlyList<string> SdoNames { get; } = SdoImages.Select(s => s.Label).ToList();
 
     /// <summary>
     /// The brushes are static and shared by every instance, so they must never be mutated in place.

@@ -157,7 +157,7 @@ public sealed partial class MainViewModel
     private void StartSolar()
     {
         // If the saved image file is no longer in the list, the first image is used.
-        int i = SdoImages.ToList().FindIndex(s => s.M == Settings.SdoImage);
+        int i = SdoImages.ToList().FindIndex(s => s.Code == Settings.SdoImage);
         _sdoIndex = i < 0 ? 0 : i;
         OnPropertyChanged(nameof(SdoIndex));
 

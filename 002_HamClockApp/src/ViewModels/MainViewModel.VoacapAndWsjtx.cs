@@ -67,9 +67,9 @@ public sealed partial class MainViewModel : ObservableObject
         // RAL: radio parameters overwrite presets radii (settings used without radio)
         double snr = _ralSnr is { } ss ? mode switch
         {
-            1 => ss.Item2,
-            2 => ss.Item3,
-            _ => ss.Item1
+            1 => ss.Cw,
+            2 => ss.Data,
+            _ => ss.Phone
         } : VoacapPresets.Modes[mode].SnrDbHz;
         double gain = _ralGainDbi ?? VoacapPresets.Antennas[Math.Clamp(VoacapAntennaIndex, 0, VoacapPresets.Antennas.Length - 1)].GainDbi;
         int noise = _ralNoise is { } nd

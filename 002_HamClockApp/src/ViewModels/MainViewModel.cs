@@ -258,7 +258,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The tuple holds the SNR figures received over the rig-and-log link, kept together so all
     /// three change at once.
     /// </summary>
-    private (double rsnr, double tsnq, double dBW)? _ralSnr;
+    private (double Phone, double Cw, double Data)? _ralSnr;
     private int? _ralMode;
 
     // WSJT-X ingestion

@@ -164,22 +164,22 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
         }
 
         // Transponders with the live Doppler-corrected frequencies and the uplink CTCSS tone.
-        var down = look.Ok ? look.RangeRateKmS : 0;
+        var rangeRate = look.Ok ? look.RangeRateKmS : 0;
         var rows = new List<TransponderRow>();
         foreach (var t in sat.Transponders)
         {
-            var m1 = (t.SatMode.Length > 0 ? t.SatMode + " · " : "") + t.Description;
-            var m2 = ("↓ " + Mhz(t.DownCenter) + " " + t.Mode).TrimEnd()
-                     + (look.Ok ? " → RX " + Mhz(SatGeo.DownlinkOnGround(t.DownCenter, down)) : "");
-            var m3 = t.HasUplink
+            var title = (t.SatMode.Length > 0 ? t.SatMode + " · " : "") + t.Description;
+            var down = ("↓ " + Mhz(t.DownCenter) + " " + t.Mode).TrimEnd()
+                     + (look.Ok ? " → RX " + Mhz(SatGeo.DownlinkOnGround(t.DownCenter, rangeRate)) : "");
+            var up = t.HasUplink
                 ? ("↑ " + Mhz(t.UpCenter) + " " + t.UpMode).TrimEnd()
-                  + (look.Ok ? " → TX " + Mhz(SatGeo.UplinkOnGround(t.UpCenter, down)) : "")
+                  + (look.Ok ? " → TX " + Mhz(SatGeo.UplinkOnGround(t.UpCenter, rangeRate)) : "")
                   + (t.Ctcss > 0 ? " · CTCSS " + t.Ctcss.ToString("0.0", Fmt.Ic) : "")
                 : "";
             if (t.Linear)
-                m1 += " · " + Lang.formatText("SatWindow", "Linear", "linear {0} kHz{1}",
+                title += " · " + Lang.formatText("SatWindow", "Linear", "linear {0} kHz{1}",
                     ((t.DownHigh - t.DownLow) / 1000).ToString(Fmt.Ic), t.Invert ? ", " + Lang.getText("SatWindow", "Inverting", "inverting") : "");
-            rows.Add(new TransponderRow(m1, m2, m3));
+            rows.Add(new TransponderRow(title, down, up));
         }
         // Rebuild only when the band plan's shape changed — otherwise the code edits rows in place
         // (an ObservableCollection rebuild tears down every row's widgets for nothing).
@@ -209,14 +209,14 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
         }
 
         // Pass track (azimuth, elevation) for the sky plot, with the window's own title line.
-        var cur2 = _passes.FirstOrDefault(p => p.Los > now);
+        var trackPass = _passes.FirstOrDefault(p => p.Los > now);
         // The track is recomputed only when the current pass changes, keyed by its AOS, not every
         // second.
-        if (cur2 != null && _observer != null && (PassTrack == null || _trackFor != cur2.Aos))
+        if (trackPass != null && _observer != null && (PassTrack == null || _trackFor != trackPass.Aos))
         {
             var pts = new List<Point>();
             // One sample every 15 seconds; a 10-minute pass gives 41 points, both ends included.
-            for (var t = cur2.Aos; t <= cur2.Los; t = t.AddSeconds(15))
+            for (var t = trackPass.Aos; t <= trackPass.Los; t = t.AddSeconds(15))
             {
                 var lk = SatGeo.Look(sat.Model, _observer, t);
                 // Elevation is clamped at 0 so samples near AOS and LOS sit on the horizon ring
@@ -224,11 +224,11 @@ public sealed partial class SatelliteViewModel : ObservableObject, IDisposable
                 if (lk.Ok) pts.Add(new Point(lk.AzDeg, Math.Max(0, lk.ElDeg)));
             }
             PassTrack = pts;
-            _trackFor = cur2.Aos;
-            PassTitle = cur2.Aos <= now ? Lang.getText("SatWindow", "PassNow", "Pass in progress")
-                : Lang.formatText("SatWindow", "PassNext", "Next pass {0} UTC", cur2.Aos.ToString("HH:mm", Fmt.Ic));
+            _trackFor = trackPass.Aos;
+            PassTitle = trackPass.Aos <= now ? Lang.getText("SatWindow", "PassNow", "Pass in progress")
+                : Lang.formatText("SatWindow", "PassNext", "Next pass {0} UTC", trackPass.Aos.ToString("HH:mm", Fmt.Ic));
         }
-        else if (cur2 == null) { PassTrack = null; PassTitle = _observer == null ? "" : Lang.getText("SatWindow", "NoPass", "No pass within 24 h"); }
+        else if (trackPass == null) { PassTrack = null; PassTitle = _observer == null ? "" : Lang.getText("SatWindow", "NoPass", "No pass within 24 h"); }
     }
 
     /// <summary>A TimeSpan as the window shows it: m:ss, or "2 h 5 min" from an hour up (Lang "Rows").</summary>
