@@ -74,30 +74,20 @@ public static partial class WsjtxProtocol
         s.DxCall = r.ReadUtf8();
         s.Report = r.ReadUtf8();
         s.TxMode = r.ReadUtf8();
+        s.TxEnabled = r.ReadBool();
         s.Transmitting = r.ReadBool();
         s.Decoding = r.ReadBool();
-        s.TxEnabled = r.ReadBool();
+        if (r.AtEnd) return s;
+        r.ReadUInt32(); // RxDF
+        r.ReadUInt32(); // TxDF
+        s.DeCall = r.ReadUtf8();
+        s.DeLoc = r.ReadUtf8();
+        r.ReadUtf8(); // DX grid
+        if (r.AtEnd) return s;
         bool txWatchdog = r.ReadBool();
-        s.SubMode = r.ReadUtf8();
-        bool fastMode = r.ReadBool();
-        r.ReadByte(); // 0 = normal, 1 = NB, 2 = DXpedition, 3 = Hound
-        r.ReadByte(); // 0 = NONE, 1 = doubleClick, 2 = ... (J)
-        s.DxLocked = r.ReadBool();
-        string? az = r.AtEnd ? null : r.ReadUtf8();
-        _ = az;
-        string? reason = r.AtEnd ? null : r.ReadUtf8();
-        _ = reason;
-        if (!r.AtEnd) r.ReadQDateTime(); // QSO start/end
-        s.DeCall = r.AtEnd ? null : r.ReadUtf8();
-        s.DeLoc = r.AtEnd ? null : r.ReadUtf8();
-        s.Sent = r.AtEnd ? "" : r.ReadUtf8();
-        s.Received = r.AtEnd ? "" : r.ReadUtf8();
-        s.LastQsoTime = r.AtEnd ? null : r.ReadUtf8();
-        if (!r.AtEnd)
-        {
-            uint t = r.ReadUInt32();
-            s.TxWatchdogSec = txWatchdog && t != 0xFFFFFFFF ? t : null;
-        }
+        s.SubMode = r.AtEnd ? null : r.ReadUtf8();
+        bool fastMode = !r.AtEnd && r.ReadBool();
+        if (!r.AtEnd) r.ReadByte(); // 0 = normal, 1 = NB, 2 = DXpedition, 3 = Hound
         return s;
     }
 
